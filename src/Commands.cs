@@ -4,7 +4,6 @@ using System.Windows.Input;
 
 using rs232;
 using accyUtils;
-using accyBT;
 
 namespace Accessory.Programming.Software
 {
@@ -35,13 +34,14 @@ namespace Accessory.Programming.Software
         }
 
         /// <summary>
-        /// Does nothing, so running this command has no effect.
+        /// Closes the right panel through Main.CloseAll, as the Close menu does.
         /// </summary>
         public static void CloseCurrentTabCmdExecute(
             object sender,
             RoutedEventArgs e
         )
         {
+            Main.CloseAll();
         }
 
         public static void HelpCmdExecute(object sender, RoutedEventArgs e)

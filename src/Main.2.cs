@@ -19,7 +19,6 @@ using System.Windows.Threading;
 using System.Security.Cryptography;
 
 using rs232;
-using accyBT;
 using accyUtils;
 
 using apsUtils;
@@ -98,6 +97,10 @@ namespace Accessory.Programming.Software
                                                     case 0xC2: // ACC_PID_PROG_READ_DEV_INFO_MSG_ID
                                                         deviceInfo = new byte[msgIn[9]];
                                                         Array.Copy(msgIn, 10, deviceInfo, 0, msgIn[9]);
+                                                        break;
+                                                    case 0x86: // firmware checksum, laid out as Upgrade's parser reads it
+                                                        deviceInfo = new byte[msgIn[14]];
+                                                        Array.Copy(msgIn, 15, deviceInfo, 0, msgIn[14]);
                                                         break;
                                                     case 0x84: // ACC_PID_PROG_READ_CPLAB_MSG_ID
 

@@ -17,7 +17,6 @@ using InTheHand.Net;
 using apsUtils;
 using accycp;
 using rs232;
-using accyBT;
 using accyUtils;
 using System.IO;
 
@@ -251,9 +250,26 @@ namespace Accessory.Programming.Software
 
                             System.Threading.Thread.Sleep(3000);
 
+                            // The version comes from the device's information reply, so the
+                            // hardware revision checks compare what each device reports.
+                            deviceInfo = null;
+                            AccyUtils.GetDeviceInfo(currentDevice);
+
+                            for (i = 0; i < 200 && deviceInfo == null; i++)
+                            {
+                                System.Threading.Thread.Sleep(10);
+                            }
+
+                            if (deviceInfo != null)
+                            {
+                                dn.Version = AccyUtils.ByteArrayToString(deviceInfo).Split("_".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[0];
+                            }
+
                             // Unhooked for each device, so the next ConnectRS232 call does not add
-                            // a second handler to the same object.
+                            // a second handler to the same object. The port is closed so the
+                            // upgrade can open it.
                             currentDevice.dataReceivedEvent -= ReadUSBData;
+                            AccyUtils.DisconnectRS232(ref currentDevice);
                         }
                     }
 
@@ -276,8 +292,11 @@ namespace Accessory.Programming.Software
             finally
             {
                 // Removing a handler that is not attached does nothing, so this is harmless after
-                // the in-loop unhook.
-                currentDevice.dataReceivedEvent -= ReadUSBData;
+                // the in-loop unhook. The port may already be closed.
+                if (currentDevice != null)
+                {
+                    currentDevice.dataReceivedEvent -= ReadUSBData;
+                }
             }
         }
 

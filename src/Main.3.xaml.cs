@@ -6,8 +6,6 @@ using System.Windows;
 using Microsoft.Win32;
 using accyUtils;
 using apsUtils;
-using Accessory.APX.PS.Upgrade;
-using Accessory.APX.PS.Retlog;
 using accycp;
 
 namespace Accessory.Programming.Software
@@ -285,18 +283,17 @@ namespace Accessory.Programming.Software
                                                                 // list. Contains removes duplicates using
                                                                 // BluetoothDeviceInfo equality.
                                                                 List<InTheHand.Net.Sockets.BluetoothDeviceInfo> btPaired = accyBluetooth.AccyBluetooth.DiscoverDevices(false, false, false, true);
-                                                                // The tree is rebuilt only when at least one paired
-                                                                // device exists. Otherwise the "no new devices"
-                                                                // message is shown, even if the discovery call
-                                                                // itself returned devices.
-                                                                if (btPaired.Count > 0)
+                                                                foreach (InTheHand.Net.Sockets.BluetoothDeviceInfo btDevice in btPaired)
                                                                 {
-                                                                    foreach (InTheHand.Net.Sockets.BluetoothDeviceInfo btDevice in btPaired)
-                                                                    {
-                                                                        if (!btDeviceList.Contains(btDevice))
-                                                                            btDeviceList.Add(btDevice);
-                                                                    }
+                                                                    if (!btDeviceList.Contains(btDevice))
+                                                                        btDeviceList.Add(btDevice);
+                                                                }
 
+                                                                // The tree is rebuilt when the inquiry or the paired
+                                                                // list gave at least one device. Otherwise the "no new
+                                                                // devices" message is shown.
+                                                                if (btDeviceList.Count > 0)
+                                                                {
             		                              				    // Create APX tree view menu
             		                              				    TypeNode btType = null;
             		                              				    // An existing BLUETOOTH node is reused so that
@@ -313,6 +310,7 @@ namespace Accessory.Programming.Software
             		                              					    btType = new TypeNode();
             		                              					    btType.Text = "BLUETOOTH";
             		                              					    btType.IconPath = "Images\\bluetooth.png";
+            		                              					    btType.Parent = rootNode;
             		                              					    rootNode.Types.Add(btType);
             		                              				    }
                         

@@ -107,6 +107,7 @@ namespace Accessory.Programming.Software
 
                 AccyUtils.SetDriverSearchingOrderInRegistry();
                 InitializeComponent();
+                CreateCommandBindings();
 
                 updateTreeviewWorker.DoWork += new DoWorkEventHandler(updateTreeView_DoWork);
                 updateTreeviewWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(updateTreeView_RunWorkerCompleted);
@@ -123,7 +124,8 @@ namespace Accessory.Programming.Software
                 ConfigList.Add(configNode);
                 CreateConfigHelpPopup();
 
-                MainUiThread = this;
+                MainHandler.WPFHandler = this;
+                CreateDeviceTree();
                 UpdateTreeView();
             }
             catch (Exception ex)
@@ -280,6 +282,7 @@ namespace Accessory.Programming.Software
                                                     {
                                                         product = byte.Parse(xmlConfig.Value, NumberStyles.Integer);
                                                         configInfo[product].productName = deviceName;
+                                                        configInfo[product].ProductID = product;
                                                     }
                                                 }
                                                 else if (index == 3)
@@ -741,9 +744,10 @@ namespace Accessory.Programming.Software
                 if (tabItem != null)
                 {
                     TabControl tabControl = tabItem.Parent as TabControl;
+                    // The tab is closed the way the Close menu closes the right panel.
                     if (tabControl != null)
                     {
-                        tabControl.Items.Remove(tabItem);
+                        closeMain();
                     }
                 }
             }

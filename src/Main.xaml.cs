@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO.Ports;
 using System.Windows;
@@ -11,7 +12,6 @@ using System.Windows.Threading;
 using rs232;
 using accyUtils;
 using apsUtils;
-using APS;
 using System.Diagnostics;
 using Microsoft.Win32;
 
@@ -230,31 +230,36 @@ namespace Accessory.Programming.Software
                          string trvText = "";
                          Dictionary<string, DeviceNode> existingPorts = new Dictionary<string, DeviceNode>();
 
+                         //find any products that need to be hooked up to a group
+                         DeviceInfo.ParseConfiguration();
+
                          foreach (RootNode r in ic)
                          {
                              root = (RootNode)r;
-                             ItemCollection rootIC = root.Items;
+                             ObservableCollection<TypeNode> rootIC = root.Types;
                              foreach (TypeNode t in rootIC)
                              {
                                  tn = (TypeNode)t;
-                                 ItemCollection tnIC = tn.Items;
+                                 ObservableCollection<GroupNode> tnIC = tn.Groups;
                                  foreach (GroupNode g in tnIC)
                                  {
                                      gn = (GroupNode)g;
-                                     ItemCollection gnIC = gn.Items;
-                                     foreach (DeviceNode d in gnIC)
+                                     ObservableCollection<DeviceNode> gnIC = gn.Devices;
+                                     // A copy is walked, because stale devices are removed from
+                                     // the group below.
+                                     foreach (DeviceNode d in new List<DeviceNode>(gnIC))
                                      {
                                          dn = (DeviceNode)d;
 
                                          if (tn.Text == AppConstants.COM_USB)
                                          {
                                              portName = dn.PortName;
-                                             trvText = portName + AppConstants.BULLET + dn.Product.ProductName;
+                                             trvText = portName + AppConstants.BULLET + dn.Product.productName;
                                          }
                                          else if (tn.Text == AppConstants.COM_BLUETOOTH)
                                          {
                                              portName = dn.PortName;
-                                             trvText = dn.Address + "," + portName + AppConstants.BULLET + dn.Product.ProductName;
+                                             trvText = dn.Address + "," + portName + AppConstants.BULLET + dn.Product.productName;
 
                                              // The friendly name is appended only when it is
                                              // non-empty. This must match the rule used to build
@@ -267,30 +272,26 @@ namespace Accessory.Programming.Software
                                          }
 
                                          // A device whose stored text no longer matches its
-                                         // current port, address, product and friendly name is
-                                         // taken out of its group. It is kept by port name so it
-                                         // can be reattached under its new text. A second stale
-                                         // device on the same port makes Add throw, and the catch
-                                         // below reports it.
-                                         if (dn.Text != trvText)
+                                         // current port, address, product and friendly name, or
+                                         // that is no longer among the accessories found present
+                                         // now, is taken out of its group. It is kept by port name
+                                         // so it can be reattached under its new text. A second
+                                         // stale device on the same port makes Add throw, and the
+                                         // catch below reports it.
+                                         if (dn.Text != trvText || !dn.Product.dAccy.Exists(a => a.RS232Info.PortName == portName && a.RS232Info.Type == tn.Text))
                                          {
                                              existingPorts.Add(portName, dn);
 
                                              gn.Devices.Remove(dn);
-                                             gnIC.Remove(dn);
                                          }
                                      }
                                  }
                              }
                          }
 
-                         //find any products that need to be hooked up to a group
-                         DeviceInfo.ParseConfiguration();
                          DeviceNode deviceNode = null;
 
-                         // Reattaching and adding devices runs only when some node was removed as
-                         // stale. If nothing changed, the configuration pass is skipped.
-                         if (existingPorts.Count > 0)
+                         // Every accessory present is reattached, added or shown again.
                          {
                              foreach (ProductInfo product in configInfo)
                              {
@@ -303,12 +304,12 @@ namespace Accessory.Programming.Software
                                          if (da.RS232Info.Type == AppConstants.COM_USB)
                                          {
                                              portName = da.RS232Info.PortName;
-                                             trvText = portName + AppConstants.BULLET + product.Name;
+                                             trvText = portName + AppConstants.BULLET + product.productName;
                                          }
                                          else if (da.RS232Info.Type == AppConstants.COM_BLUETOOTH)
                                          {
                                              portName = da.RS232Info.PortName;
-                                             trvText = da.RS232Info.BluetoothInfo.Address + "," + portName + AppConstants.BULLET + product.Name;
+                                             trvText = da.RS232Info.BluetoothInfo.Address + "," + portName + AppConstants.BULLET + product.productName;
 
                                              if (da.RS232Info.BluetoothInfo.FriendlyName != "")
                                              {
@@ -330,7 +331,9 @@ namespace Accessory.Programming.Software
                                              {
                                                  existingPorts[portName].Text = trvText;
                                                  GroupNode insertNode = GetProductNode(FindDeviceType(ic, existingPorts[portName].Type), existingPorts[portName].Product.ProductID);
+                                                 existingPorts[portName].Parent = insertNode;
                                                  insertNode.Devices.Add(existingPorts[portName]);
+                                                 insertNode.IsVisible = true;
                                                  insertNode.IsExpanded = true;
                                              }
                                              else //no existing product nodes, create new
@@ -357,6 +360,7 @@ namespace Accessory.Programming.Software
 
                                                  DeviceNode dn2 = new DeviceNode(trvText, usbNode, product, portName, da.RS232Info.BluetoothInfo);
 
+                                                 dn2.Parent = gn;
                                                  gn.Devices.Add(dn2);
                                                  gn.IsVisible = true;
                                                  gn.IsExpanded = true;
@@ -394,26 +398,26 @@ namespace Accessory.Programming.Software
                              }
                          }
 
-                         //remove any USB/Bluetooth product nodes with no children
+                         //hide any USB/Bluetooth product nodes with no children
                          foreach (RootNode r in ic)
                          {
                              root = (RootNode)r;
-                             ItemCollection rootIC = root.Items;
+                             ObservableCollection<TypeNode> rootIC = root.Types;
                              foreach (TypeNode typ in rootIC)
                              {
                                  tn = (TypeNode)typ;
-                                 ItemCollection tnIC2 = tn.Items;
+                                 ObservableCollection<GroupNode> tnIC2 = tn.Groups;
 
-                                 // Iterating from the end lets RemoveAt run without shifting items
-                                 // not yet visited. Groups are dropped when their Devices list is
-                                 // empty.
+                                 // Groups are hidden, not removed, when their Devices list is
+                                 // empty, so GetProductNode still finds them for an accessory
+                                 // plugged in later.
                                  for (int i = tnIC2.Count - 1; i >= 0; i--)
                                  {
                                      gn = (GroupNode)tnIC2[i];
 
                                      if (gn.Devices.Count == 0)
                                      {
-                                         tnIC2.RemoveAt(i);
+                                         gn.IsVisible = false;
                                      }
                                  }
                              }

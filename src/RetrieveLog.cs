@@ -640,6 +640,21 @@ namespace Accessory.Programming.Software
 			}
 		}
 
+		private bool isVisible = true;
+		private bool isExpanded = true;
+
+		public bool IsVisible
+		{
+			get { return isVisible; }
+			set { isVisible = value; OnPropertyChanged("IsVisible"); }
+		}
+
+		public bool IsExpanded
+		{
+			get { return isExpanded; }
+			set { isExpanded = value; OnPropertyChanged("IsExpanded"); }
+		}
+
 		protected void OnPropertyChanged(string propertyName)
         {
             if (PropertyChanged != null)
@@ -700,6 +715,23 @@ namespace Accessory.Programming.Software
 				}
 			}
 		}
+
+		private bool isVisible = true;
+		private bool isExpanded = true;
+
+		public bool IsVisible
+		{
+			get { return isVisible; }
+			set { isVisible = value; OnPropertyChanged("IsVisible"); }
+		}
+
+		public bool IsExpanded
+		{
+			get { return isExpanded; }
+			set { isExpanded = value; OnPropertyChanged("IsExpanded"); }
+		}
+
+		public RootNode Parent { get; set; }
 
 		protected void OnPropertyChanged(string propertyName)
         {

@@ -888,7 +888,7 @@ namespace Accessory.Programming.Software
                     }
                 }
 
-                if (Main.configInfo[productNode.ProductID].csr && (selectedUPTPK.csrFWName == null))
+                if (Main.configInfo[productNode.ProductID].csr && (selectedUPTPK.csrFWName != null))
                 {
                     string upgradeFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.csrFWName;
                     if ((!File.Exists(upgradeFile)) || (Main.RetrieveMD5HashFromFile(upgradeFile) != selectedUPTPK.csrChecksum))
@@ -910,7 +910,7 @@ namespace Accessory.Programming.Software
                     }
                 }
 
-                if (Main.configInfo[productNode.ProductID].dsp && (selectedUPTPK.dspFWName == null))
+                if (Main.configInfo[productNode.ProductID].dsp && (selectedUPTPK.dspFWName != null))
                 {
                     string upgradeFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.dspFWName;
                     if ((!File.Exists(upgradeFile)) || (Main.RetrieveMD5HashFromFile(upgradeFile) != selectedUPTPK.dspChecksum))

@@ -1,0 +1,177 @@
+using System;
+using System.IO;
+using System.Text;
+
+using Xunit;
+
+using accyUtils;
+
+namespace APS.Tests
+{
+    /// <summary>
+    /// AccyUtils framing, CRC, buffer reads, hex helpers and the Intel HEX check.
+    /// </summary>
+    public class AccyUtilsTests
+    {
+        #region ACMP frame / CRC
+        [Theory]
+        [InlineData((byte)0x00, (byte)0x00, (byte)0x00, new byte[] { 0x84 })]
+        [InlineData((byte)0x00, (byte)0x00, (byte)0x01, new byte[] { 0x84, 0x02, 0x00 })]
+        [InlineData((byte)0x04, (byte)0x00, (byte)0x00, new byte[] { 0xFD, 0x03, 0x00, 0x00, 0x00, 0x00, 0x00, 0x10 })]
+        public void Request_CarriesTheCrcOfItsHeaderAndPayload_AsTheParsersCheckIt(byte a, byte b, byte ver, byte[] payload)
+        {
+            byte[] pkt = new byte[9 + payload.Length];
+            AccyUtils.ConstructACMPRequest(pkt, a, b, ver, payload);
+
+            // Read big-endian and rebuild with the write helpers, as ProcessUSBData does.
+            int pos = 0, len = pkt.Length;
+            ushort start = 0, n = 0, crc = 0;
+            byte ra = 0, rb = 0, rver = 0, data = 0;
+            Assert.Equal(0, AccyUtils.buffer_read_u16(pkt, ref pos, ref len, ref start));
+            AccyUtils.buffer_read_u8(pkt, ref pos, ref len, ref ra);
+            AccyUtils.buffer_read_u8(pkt, ref pos, ref len, ref rb);
+            AccyUtils.buffer_read_u8(pkt, ref pos, ref len, ref rver);
+            AccyUtils.buffer_read_u16(pkt, ref pos, ref len, ref n);
+
+            byte[] rebuilt = new byte[7 + n];
+            AccyUtils.writeUInt16(rebuilt, 0, start);
+            AccyUtils.writeByte(rebuilt, 2, ra);
+            AccyUtils.writeByte(rebuilt, 3, rb);
+            AccyUtils.writeByte(rebuilt, 4, rver);
+            AccyUtils.writeUInt16(rebuilt, 5, n);
+            for (int i = 0; i < n; i++)
+            {
+                AccyUtils.buffer_read_u8(pkt, ref pos, ref len, ref data);
+                AccyUtils.writeByte(rebuilt, 7 + i, data);
+            }
+            Assert.Equal(0, AccyUtils.buffer_read_u16(pkt, ref pos, ref len, ref crc));
+
+            Assert.Equal(0xF800, start);
+            Assert.Equal(new byte[] { a, b, ver }, new byte[] { ra, rb, rver });
+            Assert.Equal(payload.Length, n);
+            Assert.Equal(0, len);
+            Assert.Equal(crc, AccyUtils.CalculateCRC(rebuilt, rebuilt.Length, 0xFFFF));
+
+            // The CRC covers the payload: a changed payload byte no longer matches.
+            rebuilt[7] ^= 0x01;
+            Assert.NotEqual(crc, AccyUtils.CalculateCRC(rebuilt, rebuilt.Length, 0xFFFF));
+        }
+
+        [Fact]
+        public void Crc_IsCrc16Ccitt()
+        {
+            byte[] check = Encoding.ASCII.GetBytes("123456789");
+            Assert.Equal(0x29B1, AccyUtils.CalculateCRC(check, check.Length, 0xFFFF));
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(128)]
+        [InlineData(4096)]
+        public void Crc_ChainedOverBlocks_EqualsOnePass(int blockSize)
+        {
+            byte[] image = new byte[10000];
+            new Random(7).NextBytes(image);
+
+            ushort chained = 0xFFFF;
+            for (int offset = 0; offset < image.Length; offset += blockSize)
+            {
+                byte[] block = new byte[Math.Min(blockSize, image.Length - offset)];
+                Array.Copy(image, offset, block, 0, block.Length);
+                chained = AccyUtils.CalculateCRC(block, block.Length, chained);
+            }
+
+            Assert.Equal(AccyUtils.CalculateCRC(image, image.Length, 0xFFFF), chained);
+        }
+        #endregion
+
+        #region Buffer reads
+        [Fact]
+        public void Reads_AreBigEndian_AndFailPastTheEnd_WithoutThrowing()
+        {
+            byte[] buf = { 0xF8, 0x00, 0xC2 };
+            int pos = 0, len = buf.Length;
+            ushort u16 = 0;
+            byte u8 = 0;
+
+            Assert.Equal(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
+            Assert.Equal(0xF800, u16);
+            // One byte left: too short for a u16, which consumes nothing.
+            Assert.NotEqual(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
+            Assert.Equal(0, AccyUtils.buffer_peek_u8(buf, ref pos, ref len, ref u8));
+            Assert.Equal(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
+            Assert.Equal(0xC2, u8);
+
+            Assert.NotEqual(0, AccyUtils.buffer_peek_u8(buf, ref pos, ref len, ref u8));
+            Assert.NotEqual(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
+            Assert.NotEqual(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
+            Assert.Equal(3, pos);
+            Assert.Equal(0, len);
+        }
+
+        [Fact]
+        public void Reads_FailWhenTheLengthClaimsMoreThanTheBufferHolds()
+        {
+            byte[] buf = { 0xF8 };
+            int pos = 0, len = 10;
+            ushort u16 = 0;
+            byte u8 = 0;
+
+            Assert.NotEqual(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
+            Assert.Equal(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
+            Assert.NotEqual(0, AccyUtils.buffer_peek_u8(buf, ref pos, ref len, ref u8));
+            Assert.NotEqual(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
+        }
+        #endregion
+
+        #region Hex strings
+        [Theory]
+        [InlineData("")]
+        [InlineData("00")]
+        [InlineData("0A1BFF")]
+        [InlineData("DEADBEEF0102")]
+        public void HexString_RoundTrips(string hex)
+        {
+            Assert.Equal(hex, AccyUtils.ByteArrayToHexString(AccyUtils.HexStringToByteArray(hex)));
+        }
+
+        [Fact]
+        public void HexString_OfNullIsEmpty_AndBadTextGivesNull()
+        {
+            Assert.Equal("", AccyUtils.ByteArrayToHexString(null));
+            Assert.Equal(new byte[] { 0x0A, 0x1B }, AccyUtils.HexStringToByteArray("0a1b"));
+            Assert.Null(AccyUtils.HexStringToByteArray("ABC"));
+            Assert.Null(AccyUtils.HexStringToByteArray("0G"));
+        }
+        #endregion
+
+        #region Intel HEX
+        [Theory]
+        [InlineData(":0400000001020304F2\n:00000001FF\n", true)]
+        [InlineData(":0400000001020304F3\n:00000001FF\n", false)]   // checksum off by one
+        [InlineData("0400000001020304F2\n:00000001FF\n", false)]    // no ':'
+        [InlineData(":0500000001020304F2\n:00000001FF\n", false)]   // byte count says 5, record has 4
+        [InlineData(":04000000010203ZZF2\n:00000001FF\n", false)]   // not hex
+        [InlineData(":0400000001020304F2\n", false)]                // no end-of-file record
+        public void HexFile_IsCheckedRecordByRecord(string content, bool valid)
+        {
+            string file = Path.Combine(Path.GetTempPath(), "aps_test_" + Guid.NewGuid().ToString("N") + ".hex");
+            try
+            {
+                File.WriteAllText(file, content);
+                Assert.Equal(valid, AccyUtils.HexFileIsValid(file));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void HexFile_Missing_IsNotValid()
+        {
+            Assert.False(AccyUtils.HexFileIsValid(Path.Combine(Path.GetTempPath(), "aps_no_such_" + Guid.NewGuid().ToString("N") + ".hex")));
+        }
+        #endregion
+    }
+}
