@@ -85,6 +85,9 @@ namespace Accessory.Programming.Software
                 }
 
                 DeviceTypeList.Add(rootNode);
+                // Set here rather than bound, so the first refresh already finds the root in
+                // mainTrv.Items.
+                mainTrv.ItemsSource = DeviceTypeList;
             }
             catch (Exception ex)
             {

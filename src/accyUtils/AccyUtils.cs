@@ -196,11 +196,13 @@ namespace accyUtils
         /// <summary>
         /// Consumes the byte at pos.
         /// </summary>
-        /// <returns>0 when a byte was read, -1 (nothing consumed) when the buffer is exhausted.</returns>
+        /// <returns>0 when a byte was read, -1 when the buffer is exhausted; len is then 0, so the
+        /// parsers' read loops end.</returns>
         public static int buffer_read_u8(byte[] buf, ref int pos, ref int len, ref byte v)
         {
             if (buffer_peek_u8(buf, ref pos, ref len, ref v) != 0)
             {
+                len = 0;
                 return -1;
             }
 
@@ -212,11 +214,13 @@ namespace accyUtils
         /// <summary>
         /// Consumes a big-endian 16-bit value at pos (F8 00 reads as 0xF800).
         /// </summary>
-        /// <returns>0 when both bytes were there, -1 (nothing consumed) otherwise.</returns>
+        /// <returns>0 when both bytes were there, -1 otherwise; what was left is then used up (len
+        /// 0), so a frame cut short ends the parsers' read loops.</returns>
         public static int buffer_read_u16(byte[] buf, ref int pos, ref int len, ref ushort v)
         {
             if (buf == null || len < 2 || pos < 0 || pos + 1 >= buf.Length)
             {
+                len = 0;
                 return -1;
             }
 

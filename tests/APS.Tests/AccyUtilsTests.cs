@@ -89,24 +89,24 @@ namespace APS.Tests
         [Fact]
         public void Reads_AreBigEndian_AndFailPastTheEnd_WithoutThrowing()
         {
-            byte[] buf = { 0xF8, 0x00, 0xC2 };
+            byte[] buf = { 0xF8, 0x00, 0xC2, 0xF8 };
             int pos = 0, len = buf.Length;
             ushort u16 = 0;
             byte u8 = 0;
 
             Assert.Equal(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
             Assert.Equal(0xF800, u16);
-            // One byte left: too short for a u16, which consumes nothing.
-            Assert.NotEqual(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
             Assert.Equal(0, AccyUtils.buffer_peek_u8(buf, ref pos, ref len, ref u8));
             Assert.Equal(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
             Assert.Equal(0xC2, u8);
 
+            // A lone start byte left: too short for a u16, which uses it up, so a parser loop
+            // running while len > 0 ends instead of peeking the same byte again.
+            Assert.Equal(0, AccyUtils.buffer_peek_u8(buf, ref pos, ref len, ref u8));
+            Assert.NotEqual(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
+            Assert.Equal(0, len);
             Assert.NotEqual(0, AccyUtils.buffer_peek_u8(buf, ref pos, ref len, ref u8));
             Assert.NotEqual(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
-            Assert.NotEqual(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
-            Assert.Equal(3, pos);
-            Assert.Equal(0, len);
         }
 
         [Fact]
@@ -117,10 +117,10 @@ namespace APS.Tests
             ushort u16 = 0;
             byte u8 = 0;
 
-            Assert.NotEqual(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
             Assert.Equal(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
             Assert.NotEqual(0, AccyUtils.buffer_peek_u8(buf, ref pos, ref len, ref u8));
             Assert.NotEqual(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
+            Assert.Equal(0, len);
         }
         #endregion
 
