@@ -496,7 +496,7 @@ namespace Accessory.Programming.Software
             TextBox textbox = null;
             foreach ( KeyValuePair<string, Element> element in codeplug.cpDict )
             {
-                if ( element.Value.product == apsInfo.product )
+                if ( element.Value.product == apsInfo.product || element.Value.product == ALL_PRODUCTS )
                 {
                     if ( element.Value.show == true )
                     {
@@ -620,13 +620,13 @@ namespace Accessory.Programming.Software
                                 //not supported
                                 textbox.Foreground = Brushes.Red;
                                 box.IsEnabled = false;
-                                box.Text = element.Value.defaultValue[0].ToString();
+                                box.Text = HexWords( element.Value.defaultValue );
                             }
                             else
                             {
                                 textbox.Foreground = Brushes.Black;
                                 box.IsEnabled = true;
-                                box.Text = element.Value.value[0].ToString();
+                                box.Text = HexWords( element.Value.value );
                             }
                         }
                     }
@@ -698,7 +698,7 @@ namespace Accessory.Programming.Software
             TextBox tbx = new TextBox();
             tbx.IsReadOnly = true;
             tbx.Background = Brushes.White;
-            tbx.Text = cpElement.value.Length > 0 ? cpElement.value[0].ToString() : String.Empty;
+            tbx.Text = HexWords( cpElement.value );
             tbx.Width = 150;
             tbx.Height = 20;
             tbx.FontSize = 11;

@@ -252,6 +252,12 @@ namespace Accessory.Programming.Software
 
                             // The version comes from the device's information reply, so the
                             // hardware revision checks compare what each device reports.
+                            if (configInfo[dn.Product.ProductID].sendFactoryTest)
+                            {
+                                AccyUtils.EnterAtmelTestMode(currentDevice);
+                                System.Threading.Thread.Sleep(1000);
+                            }
+
                             deviceInfo = null;
                             AccyUtils.GetDeviceInfo(currentDevice);
 
@@ -559,7 +565,7 @@ namespace Accessory.Programming.Software
 
                             // Protocol version 0 reads the whole configuration with one 0x84
                             // command with no index. Later versions send one indexed 0x84 read for
-                            // each editable element of this product.
+                            // each editable element of this product and of every product.
                             if(configInfo[(int) apsInfo.product].acmpVer == 0)
                             {
                                 byte[] cmd = new byte[1];
@@ -589,7 +595,7 @@ namespace Accessory.Programming.Software
                                 {
                                     Element e = kvp.Value;
 
-                                    if (e.edit && e.product == apsInfo.product)
+                                    if (e.edit && (e.product == apsInfo.product || e.product == ALL_PRODUCTS))
                                     {
                                         byte[] rdcmd = new byte[3];
                                         AccyUtils.writeByte(rdcmd, 0, (byte)0x84);
@@ -808,6 +814,8 @@ namespace Accessory.Programming.Software
                         source.RemoveHook(WndProc);
                     }
 
+                    // The question is answered: the close that Shutdown starts does not ask again.
+                    Closing -= window_Closing;
                     Application.Current.Shutdown();
                 }
                 else

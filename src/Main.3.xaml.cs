@@ -36,7 +36,7 @@ namespace Accessory.Programming.Software
 
                 foreach (KeyValuePair<string, Element> kvp in codeplug.cpDict)
                 {
-                    if (kvp.Value.product == apsInfo.product)
+                    if (kvp.Value.product == apsInfo.product || kvp.Value.product == ALL_PRODUCTS)
                     {
                         if (kvp.Value.show)
                         {
@@ -117,11 +117,12 @@ namespace Accessory.Programming.Software
                             byte[] bl = null;
                             string _s = String.Empty;
                             // Elements are sent one request at a time, in dictionary order. Only
-                            // elements flagged edit for the current product are sent.
+                            // elements flagged edit for the current product or for every product
+                            // are sent.
                             foreach (KeyValuePair<string, Element> kvp in codeplug.cpDict)
                             {
                                 Element _t = kvp.Value;
-                                if (_t.edit && (_t.product == apsInfo.product))
+                                if (_t.edit && (_t.product == apsInfo.product || _t.product == ALL_PRODUCTS))
                                 {
                                     System.Diagnostics.Debug.WriteLine(_t.tag);
                                     if (_t.type == "TextBox")

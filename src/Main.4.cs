@@ -125,6 +125,15 @@ namespace Accessory.Programming.Software
             }
         }
 
+        /// <summary>
+        /// The text of a TextBox field: its 16-bit words in hex ("0x1234 0x5678"), the form
+        /// writeMain reads back into bytes.
+        /// </summary>
+        private static string HexWords(decimal[] words)
+        {
+            return string.Join(" ", Array.ConvertAll(words, w => "0x" + ((uint)w).ToString("X4")));
+        }
+
         #endregion
 
         #region Tree Lookups

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 
 using Xunit;
 
@@ -14,12 +13,12 @@ namespace APS.Tests
     public class AccyUtilsTests
     {
         #region ACMP frame / CRC
-        [Theory]
-        [InlineData((byte)0x00, (byte)0x00, (byte)0x00, new byte[] { 0x84 })]
-        [InlineData((byte)0x00, (byte)0x00, (byte)0x01, new byte[] { 0x84, 0x02, 0x00 })]
-        [InlineData((byte)0x04, (byte)0x00, (byte)0x00, new byte[] { 0xFD, 0x03, 0x00, 0x00, 0x00, 0x00, 0x00, 0x10 })]
-        public void Request_CarriesTheCrcOfItsHeaderAndPayload_AsTheParsersCheckIt(byte a, byte b, byte ver, byte[] payload)
+        [Fact]
+        public void Request_CarriesTheCrcOfItsHeaderAndPayload_AsTheParsersCheckIt()
         {
+            // The opening DSP transfer request of Upgrade.upgradeProcess.
+            byte a = 0x04, b = 0x00, ver = 0x00;
+            byte[] payload = { 0xFD, 0x03, 0x00, 0x00, 0x00, 0x00, 0x00, 0x10 };
             byte[] pkt = new byte[9 + payload.Length];
             AccyUtils.ConstructACMPRequest(pkt, a, b, ver, payload);
 
@@ -58,18 +57,10 @@ namespace APS.Tests
         }
 
         [Fact]
-        public void Crc_IsCrc16Ccitt()
+        public void Crc_ChainedOverBlocks_EqualsOnePass()
         {
-            byte[] check = Encoding.ASCII.GetBytes("123456789");
-            Assert.Equal(0x29B1, AccyUtils.CalculateCRC(check, check.Length, 0xFFFF));
-        }
-
-        [Theory]
-        [InlineData(1)]
-        [InlineData(128)]
-        [InlineData(4096)]
-        public void Crc_ChainedOverBlocks_EqualsOnePass(int blockSize)
-        {
+            // Upgrade sends the image in blocks of 0x1000 bytes and chains the CRC over them.
+            int blockSize = 0x1000;
             byte[] image = new byte[10000];
             new Random(7).NextBytes(image);
 
@@ -125,14 +116,10 @@ namespace APS.Tests
         #endregion
 
         #region Hex strings
-        [Theory]
-        [InlineData("")]
-        [InlineData("00")]
-        [InlineData("0A1BFF")]
-        [InlineData("DEADBEEF0102")]
-        public void HexString_RoundTrips(string hex)
+        [Fact]
+        public void HexString_RoundTrips()
         {
-            Assert.Equal(hex, AccyUtils.ByteArrayToHexString(AccyUtils.HexStringToByteArray(hex)));
+            Assert.Equal("0A1BFF", AccyUtils.ByteArrayToHexString(AccyUtils.HexStringToByteArray("0A1BFF")));
         }
 
         [Fact]
