@@ -43,7 +43,9 @@ namespace Accessory.Programming.Software
                 UsbNode = null;
                 connectionTbk.Text = String.Empty;
                 if (sbControl != null)
+                {
                     sbControl.Text = String.Empty;
+                }
                 sbControl = null;
             }
             catch (Exception ex)
@@ -64,15 +66,23 @@ namespace Accessory.Programming.Software
             {
                 string text;
                 if (ConnectionType == AccyUtils.ConnectionType.BLUETOOTH && BtNode != null)
+                {
                     text = AppConstants.COM_BLUETOOTH + ": " + BtNode.Text;
+                }
                 else if (ConnectionType == AccyUtils.ConnectionType.USB && UsbNode != null)
+                {
                     text = AppConstants.COM_USB + ": " + UsbNode.Text;
+                }
                 else
+                {
                     text = String.Empty;
+                }
 
                 connectionTbk.Text = text;
                 if (sbControl != null)
+                {
                     sbControl.Text = text;
+                }
             }
             catch (Exception ex)
             {

@@ -42,7 +42,9 @@ namespace Accessory.Programming.Software
 
             string text = newHeader as string;
             if (!closeable || text == null)
+            {
                 return;
+            }
 
             Button closeBtn = new Button();
             closeBtn.Content = "x";

@@ -61,7 +61,9 @@ namespace Accessory.Programming.Software
 
                 DeviceNode component = e.NewValue as DeviceNode;
                 if (component != null)
+                {
                     ShowComponent(component.Text);
+                }
             }
             catch (Exception ex)
             {
@@ -83,9 +85,13 @@ namespace Accessory.Programming.Software
             {
                 Element element = kvp.Value;
                 if (element.component != component || !element.show)
+                {
                     continue;
+                }
                 if (element.product != apsInfo.product && element.product != ALL_PRODUCTS)
+                {
                     continue;
+                }
 
                 elementsGrd.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 AddCell(element.controlLbl as UIElement, row, 0);
@@ -97,7 +103,9 @@ namespace Accessory.Programming.Software
         private void AddCell(UIElement control, int row, int column)
         {
             if (control == null)
+            {
                 return;
+            }
 
             Grid.SetRow(control, row);
             Grid.SetColumn(control, column);

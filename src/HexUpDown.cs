@@ -55,11 +55,15 @@ namespace Accessory.Programming.Software
             value = 0;
             string digits = text.Trim();
             if (digits.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+            {
                 digits = digits.Substring(2);
+            }
 
             ulong parsed;
             if (!UInt64.TryParse(digits, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out parsed))
+            {
                 return false;
+            }
 
             value = parsed;
             return true;

@@ -52,6 +52,8 @@ namespace Accessory.Programming.Software
         {
             while (iMsgLen > 0)
             {
+                nCRC_Calc = 0xffff;  //each frame's CRC starts from the seed
+
                 //Start sequence ???
                 if (AccyUtils.buffer_peek_u8(message, ref iInPtr, ref iMsgLen, ref data) == 0 && (data == 0xF8 || data == 0xFB))
                 {

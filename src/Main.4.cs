@@ -270,9 +270,13 @@ namespace Accessory.Programming.Software
 
                 Element tmp;
                 if (codeplug.cpDict.TryGetValue(chk.Tag.ToString(), out tmp))
+                {
                     tmp.value[0] = (chk.IsChecked == true) ? 1 : 0;
+                }
                 else
+                {
                     CustomMessageBox.Show(MainHandler.WPFHandler, "Codeplug field not found: " + chk.Tag, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
             catch (Exception ex)
             {
@@ -292,9 +296,13 @@ namespace Accessory.Programming.Software
 
                 Element tmp;
                 if (codeplug.cpDict.TryGetValue(hud.Tag.ToString(), out tmp))
+                {
                     tmp.value[0] = hud.Value;
+                }
                 else
+                {
                     CustomMessageBox.Show(MainHandler.WPFHandler, "Codeplug field not found: " + hud.Tag, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
             catch (Exception ex)
             {

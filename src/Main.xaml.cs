@@ -408,14 +408,15 @@ namespace Accessory.Programming.Software
                                  tn = (TypeNode)typ;
                                  ObservableCollection<GroupNode> tnIC2 = tn.Groups;
 
-                                 // Groups are hidden, not removed, when their Devices list is
-                                 // empty, so GetProductNode still finds them for an accessory
-                                 // plugged in later.
+                                 // Product groups are hidden, not removed, when their Devices
+                                 // list is empty, so GetProductNode still finds them for an
+                                 // accessory plugged in later. Discovered Bluetooth devices
+                                 // (BtAddress set) hold no DeviceNode and stay shown.
                                  for (int i = tnIC2.Count - 1; i >= 0; i--)
                                  {
                                      gn = (GroupNode)tnIC2[i];
 
-                                     if (gn.Devices.Count == 0)
+                                     if (gn.Devices.Count == 0 && gn.BtAddress == null)
                                      {
                                          gn.IsVisible = false;
                                      }

@@ -113,11 +113,15 @@ namespace Accessory.Programming.Software
         private void Change(decimal value)
         {
             if (value == current)
+            {
                 return;
+            }
 
             current = value;
             if (PropertyChanged != null)
+            {
                 PropertyChanged(this, new PropertyChangedEventArgs("Value"));
+            }
         }
 
         private decimal Clamp(decimal value)
@@ -126,9 +130,13 @@ namespace Accessory.Programming.Software
             decimal highest = Math.Min(TypeMaximum, Math.Floor(Maximum));
 
             if (value > highest)
+            {
                 value = highest;
+            }
             if (value < lowest)
+            {
                 value = lowest;
+            }
             return value;
         }
 
@@ -147,9 +155,13 @@ namespace Accessory.Programming.Software
         {
             decimal typed;
             if (TryParse(valueTbx.Text, out typed))
+            {
                 SetValue(typed);
+            }
             else
+            {
                 ShowValue();
+            }
         }
         #endregion
 
@@ -163,11 +175,15 @@ namespace Accessory.Programming.Software
             try
             {
                 if (showingValue)
+                {
                     return;
+                }
 
                 decimal typed;
                 if (TryParse(valueTbx.Text, out typed) && typed == Clamp(typed))
+                {
                     Change(typed);
+                }
             }
             catch (Exception ex)
             {

@@ -3,7 +3,6 @@
 // those callers. As a stack it reports no radio (BluetoothRadio.PrimaryRadio is null) and finds no
 // device (BluetoothClient.DiscoverDevices returns none). Replace it with the real library to use Bluetooth.
 
-using System;
 using System.Globalization;
 
 namespace InTheHand.Net
@@ -14,35 +13,10 @@ namespace InTheHand.Net
     public sealed class BluetoothAddress
     {
         #region local variables
-        private const ulong ADDRESS_MASK = 0xFFFFFFFFFFFFUL;
         private readonly ulong address;
         #endregion
 
-        #region constructor
-        private BluetoothAddress(ulong address)
-        {
-            this.address = address & ADDRESS_MASK;
-        }
-        #endregion
-
-        #region parse / format
-        /// <summary>
-        /// Reads an address from its 12 hex digits; colons between the bytes are accepted.
-        /// </summary>
-        /// <exception cref="FormatException">The text is not 12 hex digits.</exception>
-        public static BluetoothAddress Parse(string text)
-        {
-            if (text == null)
-                throw new ArgumentNullException("text");
-
-            string digits = text.Replace(":", String.Empty);
-            ulong value;
-            if (digits.Length != 12 || !UInt64.TryParse(digits, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out value))
-                throw new FormatException("A Bluetooth address is 12 hex digits: " + text);
-
-            return new BluetoothAddress(value);
-        }
-
+        #region format
         /// <summary>
         /// The address as 12 upper-case hex digits, e.g. "0012A1B2C3D4".
         /// </summary>
@@ -74,22 +48,12 @@ namespace InTheHand.Net.Sockets
     /// </summary>
     public class BluetoothDeviceInfo
     {
-        #region constructor
-        public BluetoothDeviceInfo(BluetoothAddress address)
-        {
-            if (address == null)
-                throw new ArgumentNullException("address");
-
-            DeviceAddress = address;
-        }
-        #endregion
-
         #region properties
         /// <summary>The device's friendly name.</summary>
-        public string DeviceName { get; set; }
+        public string DeviceName { get; }
 
         /// <summary>The device's address.</summary>
-        public BluetoothAddress DeviceAddress { get; private set; }
+        public BluetoothAddress DeviceAddress { get; }
         #endregion
 
         #region equality

@@ -495,13 +495,13 @@ namespace accyUtils
 
         /// <summary>
         /// Blinks the product's LEDs one after another: one request per LED, carrying the LED's
-        /// index in the product's list.
+        /// own number from the product's list (config.xml's "1;2;3;4").
         /// </summary>
         public static void IdentifyDevice(ref rs232Device dev, string[] leds)
         {
             for (int i = 0; i < leds.Length; i++)
             {
-                SendRequest(dev, new byte[] { IDENTIFY_LED_MSG_ID, (byte)i });
+                SendRequest(dev, new byte[] { IDENTIFY_LED_MSG_ID, byte.Parse(leds[i].Trim()) });
                 System.Threading.Thread.Sleep(IDENTIFY_LED_DELAY_MS);
             }
         }
@@ -917,7 +917,7 @@ namespace accyUtils
         /// <summary>
         /// Flashes an Intel HEX file into the Atmel bootloader with FLIP's batchisp, found under the
         /// "Path" value of the first AppConstants.FLIP_PATHS key present. memSize is the product's
-        /// batchisp device name (its part, e.g. AT90USB1287). Blocks up to ms.
+        /// batchisp device name (its part, e.g. AT32UC3B0256, whose bootloader is 03EB:2FF6). Blocks up to ms.
         /// </summary>
         /// <returns>True when batchisp reported success.</returns>
         public static bool UpgradeAtmel(string file, string memSize, int ms)

@@ -45,12 +45,16 @@ namespace Accessory.Programming.Software
             foreach (Element e in cpDict.Values)
             {
                 if (e.product == product || e.product == ALL_PRODUCTS)
+                {
                     items.Add(e);
+                }
             }
 
             int count = items.Count + 2;
             if (cp == null || cp.Length != count * ITEM_SIZE)
+            {
                 cp = new byte[count * ITEM_SIZE];
+            }
 
             int pos = 0;
             foreach (Element e in items)
@@ -77,16 +81,22 @@ namespace Accessory.Programming.Software
         public static void unpackCodeplugData(byte product, byte[] data)
         {
             if (data == null)
+            {
                 return;
+            }
 
             for (int pos = 0; pos + ITEM_SIZE <= data.Length; pos += ITEM_SIZE)
             {
                 if (data[pos] == EEPROM_INDEX)
+                {
                     continue;
+                }
 
                 Element e = findElement(product, data[pos]);
                 if (e != null)
+                {
                     setValue(e, readUIntLE(data, pos + 1, 4));
+                }
             }
         }
         #endregion
@@ -104,7 +114,9 @@ namespace Accessory.Programming.Software
         public static void unpackCodeplugData_Ver1(byte product, byte[] data)
         {
             if (data == null)
+            {
                 return;
+            }
 
             int pos = 0;
             while (pos + 4 <= data.Length)
@@ -113,7 +125,9 @@ namespace Accessory.Programming.Software
                 int len = (int)readUIntLE(data, pos + 2, 2);
                 pos += 4;
                 if (pos + len > data.Length)
+                {
                     break;
+                }
 
                 Element e = findElement(product, index);
                 if (e != null && len > 0)
@@ -125,7 +139,9 @@ namespace Accessory.Programming.Software
                         {
                             e.value = new decimal[len / 2];
                             for (int i = 0; i < e.value.Length; i++)
+                            {
                                 e.value[i] = (data[pos + 2 * i] << 8) | data[pos + 2 * i + 1];
+                            }
                         }
                     }
                     else if (len <= 4)
@@ -146,11 +162,17 @@ namespace Accessory.Programming.Software
             foreach (Element e in cpDict.Values)
             {
                 if (e.index != index)
+                {
                     continue;
+                }
                 if (e.product == product)
+                {
                     return e;
+                }
                 if (e.product == ALL_PRODUCTS && shared == null)
+                {
                     shared = e;
+                }
             }
             return shared;
         }
@@ -159,7 +181,9 @@ namespace Accessory.Programming.Software
         private static void setValue(Element e, uint v)
         {
             if (e.value == null || e.value.Length == 0)
+            {
                 e.value = new decimal[1];
+            }
             e.value[0] = v;
         }
 
@@ -168,7 +192,9 @@ namespace Accessory.Programming.Software
         {
             uint v = 0;
             for (int i = count - 1; i >= 0; i--)
+            {
                 v = (v << 8) | data[pos + i];
+            }
             return v;
         }
         #endregion

@@ -17,10 +17,14 @@ namespace apsUtils
         public static MessageBoxResult Show(Window owner, string text, string caption, MessageBoxButton button, MessageBoxImage icon)
         {
             if (owner == null)
+            {
                 return MessageBox.Show(text, caption, button, icon);
+            }
 
             if (!owner.Dispatcher.CheckAccess())
+            {
                 return (MessageBoxResult)owner.Dispatcher.Invoke(new Func<MessageBoxResult>(() => MessageBox.Show(owner, text, caption, button, icon)));
+            }
 
             return MessageBox.Show(owner, text, caption, button, icon);
         }

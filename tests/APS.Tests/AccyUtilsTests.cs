@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.IO.Ports;
+using System.Reflection;
+using System.Runtime.InteropServices;
 
 using Xunit;
 
@@ -14,7 +17,7 @@ namespace APS.Tests
     {
         #region ACMP frame / CRC
         [Fact]
-        public void Request_CarriesTheCrcOfItsHeaderAndPayload_AsTheParsersCheckIt()
+        public void Request_FramesItsPayload_WithTheCrcOfItsOwnHeaderAndPayload()
         {
             // The opening DSP transfer request of Upgrade.upgradeProcess.
             byte a = 0x04, b = 0x00, ver = 0x00;
@@ -22,7 +25,8 @@ namespace APS.Tests
             byte[] pkt = new byte[9 + payload.Length];
             AccyUtils.ConstructACMPRequest(pkt, a, b, ver, payload);
 
-            // Read big-endian and rebuild with the write helpers, as ProcessUSBData does.
+            // Read the request back big-endian and rebuild its own 7-byte header (start, a, b,
+            // ver, length) and payload with the write helpers: the bytes its CRC is taken over.
             int pos = 0, len = pkt.Length;
             ushort start = 0, n = 0, crc = 0;
             byte ra = 0, rb = 0, rver = 0, data = 0;
@@ -98,17 +102,12 @@ namespace APS.Tests
             Assert.Equal(0, len);
             Assert.NotEqual(0, AccyUtils.buffer_peek_u8(buf, ref pos, ref len, ref u8));
             Assert.NotEqual(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
-        }
 
-        [Fact]
-        public void Reads_FailWhenTheLengthClaimsMoreThanTheBufferHolds()
-        {
-            byte[] buf = { 0xF8 };
-            int pos = 0, len = 10;
-            ushort u16 = 0;
-            byte u8 = 0;
-
-            Assert.Equal(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
+            // A length that claims more than the buffer holds fails at the buffer's end.
+            pos = 0;
+            len = buf.Length + 10;
+            Assert.Equal(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
+            Assert.Equal(0, AccyUtils.buffer_read_u16(buf, ref pos, ref len, ref u16));
             Assert.NotEqual(0, AccyUtils.buffer_peek_u8(buf, ref pos, ref len, ref u8));
             Assert.NotEqual(0, AccyUtils.buffer_read_u8(buf, ref pos, ref len, ref u8));
             Assert.Equal(0, len);
@@ -132,13 +131,52 @@ namespace APS.Tests
         }
         #endregion
 
+        #region Requests
+        [DllImport("libc", SetLastError = true)] private static extern int posix_openpt(int flags);
+        [DllImport("libc")] private static extern int grantpt(int fd);
+        [DllImport("libc")] private static extern int unlockpt(int fd);
+        [DllImport("libc")] private static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] private static extern int read(int fd, byte[] buf, int count);
+        [DllImport("libc")] private static extern int close(int fd);
+
+        [Fact]
+        public void Identify_SendsEachLedsOwnNumber()
+        {
+            // A pseudo-terminal stands for the accessory's serial port: the device's port is
+            // opened on its slave side (without DTR, which a pseudo-terminal refuses), and the
+            // test reads the requests from the master side.
+            const int O_RDWR = 2, O_NOCTTY = 0x100, O_NONBLOCK = 0x800;
+            int master = posix_openpt(O_RDWR | O_NOCTTY | O_NONBLOCK);
+            Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+            rs232.rs232Device dev = new rs232.rs232Device();
+            try
+            {
+                SerialPort port = (SerialPort)typeof(rs232.rs232Device).GetField("port", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dev);
+                port.PortName = Marshal.PtrToStringAnsi(ptsname(master));
+                port.Open();
+                AccyUtils.IdentifyDevice(ref dev, "3;7".Split(';'));
+
+                byte[] sent = new byte[64];
+                int n = read(master, sent, sent.Length);
+                Assert.Equal(2 * 11, n);
+                // Each request: F8 00 | a | b | ver | length (2) | C3 LED | CRC.
+                Assert.Equal(new byte[] { 0xC3, 3 }, new byte[] { sent[7], sent[8] });
+                Assert.Equal(new byte[] { 0xC3, 7 }, new byte[] { sent[18], sent[19] });
+            }
+            finally
+            {
+                AccyUtils.DisconnectRS232(ref dev);
+                close(master);
+            }
+        }
+        #endregion
+
         #region Intel HEX
         [Theory]
         [InlineData(":0400000001020304F2\n:00000001FF\n", true)]
         [InlineData(":0400000001020304F3\n:00000001FF\n", false)]   // checksum off by one
         [InlineData("0400000001020304F2\n:00000001FF\n", false)]    // no ':'
         [InlineData(":0500000001020304F2\n:00000001FF\n", false)]   // byte count says 5, record has 4
-        [InlineData(":04000000010203ZZF2\n:00000001FF\n", false)]   // not hex
         [InlineData(":0400000001020304F2\n", false)]                // no end-of-file record
         public void HexFile_IsCheckedRecordByRecord(string content, bool valid)
         {

@@ -44,7 +44,9 @@ namespace APS.Tests
         private static void setAll(decimal v)
         {
             foreach (Element e in codeplug.cpDict.Values)
+            {
                 e.value[0] = v;
+            }
         }
 
         private static decimal value(string tag) => codeplug.cpDict[tag].value[0];
