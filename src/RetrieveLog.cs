@@ -284,20 +284,13 @@ namespace Accessory.Programming.Software
                     writer.WriteStartElement("LogData");
 						writer.WriteString(Environment.NewLine);
 
-                        byte[] rxData = new byte[6];
-                        // The log is written as 6-byte hex lines. Any remainder from
-                        // logData.Length / 6 is written as one last, shorter line, so 6004 bytes
-                        // gives 1000 lines and a line of 4.
-                        for (int i = 0; i < (logData.Length / 6); i++)
+                        // The log is written as 6-byte hex lines, the last one shorter when
+                        // logData.Length is not a multiple of 6, so 6004 bytes gives 1000 lines
+                        // and a line of 4.
+                        for (int i = 0; i < logData.Length; i += 6)
                         {
-                            Array.Copy(logData, (i * 6), rxData, 0, 6);
-
-							writer.WriteString(AccyUtils.ByteArrayToHexString(rxData) + Environment.NewLine);
-                        }
-                        if ((logData.Length % 6) != 0)
-                        {
-                            rxData = new byte[logData.Length % 6];
-                            Array.Copy(logData, logData.Length - rxData.Length, rxData, 0, rxData.Length);
+                            byte[] rxData = new byte[Math.Min(6, logData.Length - i)];
+                            Array.Copy(logData, i, rxData, 0, rxData.Length);
 
 							writer.WriteString(AccyUtils.ByteArrayToHexString(rxData) + Environment.NewLine);
                         }
