@@ -57,6 +57,15 @@ namespace Accessory.Programming.Software
                 //Start sequence ???
                 if (AccyUtils.buffer_peek_u8(message, ref iInPtr, ref iMsgLen, ref data) == 0 && (data == 0xF8 || data == 0xFB))
                 {
+                        // A frame whose bytes have not all arrived yet is kept for the next read:
+                        // the 8-byte header (nDataBytes at 6-7), the data and the 2-byte CRC.
+                        if (iMsgLen < 8 || (message[iInPtr + 1] == 0x00 && iMsgLen < 10 + ((message[iInPtr + 6] << 8) | message[iInPtr + 7])))
+                        {
+                            rxPending = new byte[iMsgLen];
+                            Array.Copy(message, iInPtr, rxPending, 0, iMsgLen);
+                            break;
+                        }
+
                         AccyUtils.buffer_read_u16(message, ref iInPtr, ref iMsgLen, ref msgType);
                         switch (msgType)
                         {
@@ -216,15 +225,15 @@ namespace Accessory.Programming.Software
             aes.IV = pdb.GetBytes( aes.BlockSize / 8 );
             aes.Key = pdb.GetBytes( aes.KeySize / 8 );
 
+            string filePath = System.IO.Path.GetTempPath() + "resource_temp.xml";
+            XmlTextReader reader = null;
             try
             {
                 Decrypt( doc, aes );
 
-                string filePath = System.IO.Path.GetTempPath() + "resource_temp.xml";
                 doc.Save( filePath );
 
                 //Read file now into codeplug fields ...
-                XmlTextReader reader = null;
                 reader = new XmlTextReader( filePath );
                 reader.XmlResolver = null;
                 reader.WhitespaceHandling = WhitespaceHandling.None;
@@ -460,9 +469,6 @@ namespace Accessory.Programming.Software
                 {
                     codeplug.cpItemsCount[i] += 2;
                 }
-
-                reader.Close();
-                File.Delete( filePath );
             }
             catch ( Exception ex )
             {
@@ -473,6 +479,15 @@ namespace Accessory.Programming.Software
                 {
                     CustomMessageBox.Show( MainHandler.WPFHandler, ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace, "APS", MessageBoxButton.OK, MessageBoxImage.Error );
                 } ) );
+            }
+            finally
+            {
+                // The decrypted copy is closed and deleted on every path.
+                if ( reader != null )
+                {
+                    reader.Close();
+                }
+                File.Delete( filePath );
             }
         }
         catch ( Exception ex )

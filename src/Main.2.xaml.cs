@@ -128,6 +128,7 @@ namespace Accessory.Programming.Software
                 Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
                 Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate()
                 {
+                    CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, AppConstants.APP_TITLE, MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
         }
@@ -293,15 +294,17 @@ namespace Accessory.Programming.Software
 
                 Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate()
                 {
+                    CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, AppConstants.APP_TITLE, MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
             finally
             {
                 // Removing a handler that is not attached does nothing, so this is harmless after
-                // the in-loop unhook. The port may already be closed.
+                // the in-loop unhook. A port still open after an exception is closed too.
                 if (currentDevice != null)
                 {
                     currentDevice.dataReceivedEvent -= ReadUSBData;
+                    AccyUtils.DisconnectRS232(ref currentDevice);
                 }
             }
         }
@@ -411,7 +414,7 @@ namespace Accessory.Programming.Software
                         rlGrid.GroupName = "File Name:";
                         // The file name is a timestamp under the default log directory, so each
                         // retrieval writes a new file.
-                        rlGrid.LogFileName = AppConstants.DEFAULT_LOG_DIR + "\\" + DateTime.Now.ToString("yyyyMMdd_hhmmss") + ".xml";
+                        rlGrid.LogFileName = AppConstants.DEFAULT_LOG_DIR + "\\" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".xml";
                         rlGrid.DeviceList = devList;
                         rlGrid.sbControl = this.sbTextRight;
 
@@ -722,8 +725,8 @@ namespace Accessory.Programming.Software
                 DeviceNode deviceNode = this.mainTrv.SelectedItem as DeviceNode;
                 GroupNode gn = this.mainTrv.SelectedItem as GroupNode;
 
-                // Nothing happens unless a device or a group is selected.
-                if (deviceNode == null && gn == null)
+                // Nothing happens unless a device or a Bluetooth group is selected.
+                if (deviceNode == null && (gn == null || gn.Parent.Text != "BLUETOOTH"))
                     return;
 
                 // CHECK FLAG

@@ -70,6 +70,17 @@ namespace Accessory.Programming.Software
                                     kvp.Value.value[0] = hud.Value;
                                 }
                             }
+                            else if (kvp.Value.type == "TextBox" && kvp.Value.edit && configInfo[(int)apsInfo.product].acmpVer != 0)
+                            {
+                                // Text sent on its own is checked before any request goes out, so
+                                // a bad field leaves the device as it was.
+                                string text = System.Text.RegularExpressions.Regex.Replace(((System.Windows.Controls.TextBox)kvp.Value.control).Text.Replace("0x", ""), @"\s+", "");
+                                if ((text.Length > 0) && ((text.Length % 4) != 0))
+                                {
+                                    CustomMessageBox.Show("Field: " + kvp.Value.label + " has invalid data!!!", "Test Commander", MessageBoxButton.OK, MessageBoxImage.Error);
+                                    return;
+                                }
+                            }
                         }
                     }
                 }
@@ -134,9 +145,9 @@ namespace Accessory.Programming.Software
                                         _s = _tb.Text.Replace("0x", "");
                                         _s = System.Text.RegularExpressions.Regex.Replace(_s, @"\s+", "");
                                         // Non-empty text must be a whole number of 16-bit words,
-                                        // which means a multiple of 4 hex digits. On failure the
-                                        // whole write stops, but requests for earlier elements
-                                        // have already been sent. Empty text passes this check.
+                                        // which means a multiple of 4 hex digits. Shown fields were
+                                        // checked before connecting; on failure the whole write
+                                        // stops. Empty text passes this check.
                                         if ((_s.Length > 0) && ((_s.Length % 4) != 0))
                                         {
                                             CustomMessageBox.Show("Field: " + _t.label + " has invalid data!!!", "Test Commander", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -177,17 +188,21 @@ namespace Accessory.Programming.Software
                                     byte[] acmpReq = new byte[9 + cp.Length];
                                     AccyUtils.ConstructACMPRequest(acmpReq, 0x00, 0x00, configInfo[(int)apsInfo.product].acmpVer, cp);
 
-                                    // Reset before each element, so only the reply to the last
-                                    // element decides the success message.
+                                    // Reset before each element; the write stops at the first
+                                    // element that is not acknowledged, so every element decides
+                                    // the success message.
                                     apsInfo.cpWrite = false;
                                     writeCP(devNode, acmpReq);
+                                    if (!apsInfo.cpWrite)
+                                    {
+                                        break;
+                                    }
                                 }
                             }
                         }
 
-                        // True only when the last write was acknowledged within writeCP's wait.
-                        // Otherwise the method ends without a message, and the finally block does
-                        // the cleanup.
+                        // True only when every write was acknowledged within writeCP's wait.
+                        // Otherwise the user is told, and the finally block does the cleanup.
                         if (apsInfo.cpWrite)
                         {
                             // deregister ReadData handler
@@ -197,6 +212,10 @@ namespace Accessory.Programming.Software
                             // The port was closed just above, so the finally block skips its own
                             // disconnect for this path.
                             CustomMessageBox.Show(MainHandler.WPFHandler, "The configuration was written to the device successfully.", "APS", MessageBoxButton.OK, MessageBoxImage.Information);
+                        }
+                        else
+                        {
+                            CustomMessageBox.Show(MainHandler.WPFHandler, "The device did not acknowledge the configuration.  Please reconnect USB cable and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }
                     else
@@ -209,11 +228,9 @@ namespace Accessory.Programming.Software
             {
                 System.Diagnostics.Debug.WriteLine(oops.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + oops.StackTrace);
 
-                // Errors are only logged to the debug output. The empty dispatcher call shows the
-                // user nothing.
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate()
                 {
-                    ;
+                    CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + oops.Message, AppConstants.APP_TITLE, MessageBoxButton.OK, MessageBoxImage.Error);
                 }));
             }
             finally // allways executes, regardless if an exception is thrown or not
@@ -795,6 +812,8 @@ namespace Accessory.Programming.Software
                 // A zero handle means registration failed. The Win32 error code is shown as a
                 // number, and the device list then does not refresh by itself.
                 IntPtr devNotificationHandle = AccyUtils.Win32.RegisterDeviceNotification(hwnd, devBroadcastDevInterfaceBuffer, AccyUtils.Win32.DEVICE_NOTIFY_WINDOW_HANDLE);
+                // Windows keeps its own copy of the filter, so the buffer is freed at once.
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(devBroadcastDevInterfaceBuffer);
                 if (devNotificationHandle == IntPtr.Zero)
                 {
 	                this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background,
@@ -930,13 +949,14 @@ namespace Accessory.Programming.Software
                 System.Threading.Thread.Sleep(20);
                 if ((buffLen = ((System.IO.Ports.SerialPort)sender).BytesToRead) > 0)
                 {
-                    rxBuff = new byte[buffLen];
-                    ((System.IO.Ports.SerialPort)sender).Read(rxBuff, 0, buffLen);
+                    // The bytes of a frame that a former event left unfinished come first.
+                    rxBuff = new byte[rxPending.Length + buffLen];
+                    Array.Copy(rxPending, rxBuff, rxPending.Length);
+                    ((System.IO.Ports.SerialPort)sender).Read(rxBuff, rxPending.Length, buffLen);
+                    rxPending = new byte[0];
                     if (rxBuff != null)
                     {
                         System.Diagnostics.Debug.WriteLine("RX: " + AccyUtils.ByteArrayToHexString(rxBuff));
-                        // Each chunk is passed on as read, so ProcessUSBData may receive a reply
-                        // split across several calls.
                         ProcessUSBData(rxBuff);
                         rxBuff = null;
                     }

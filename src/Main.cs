@@ -68,6 +68,7 @@ namespace Accessory.Programming.Software
         public static List<PackageInfo>[] upakList;
 
         private byte[] deviceInfo = null;
+        private byte[] rxPending = new byte[0];  //the bytes of a frame that a former read left unfinished
         private int sbCounter = 0;
         private bool statusBarTimerStop = false;
         private List<BluetoothDeviceInfo> btDeviceList = new List<BluetoothDeviceInfo>();
@@ -84,6 +85,7 @@ namespace Accessory.Programming.Software
                     CustomMessageBox.Show(Main.MainHandler.WPFHandler, "Unable to load configuration file!!!  Application will be aborted.", "APS",
                         MessageBoxButton.OK, MessageBoxImage.Hand);
                     Application.Current.Shutdown();
+                    return;
                 }
 
                 upakList = new List<PackageInfo>[MAX_PRODUCTS];
@@ -198,6 +200,9 @@ namespace Accessory.Programming.Software
         /// <returns>The load success flag</returns>
         private bool LoadConfig()
         {
+            string tempFile = Path.GetTempPath() + "config_temp.xml";
+            XmlTextReader xmlConfig = null;
+
             try
             {
                 if (File.Exists(AppConstants.DEFAULT_CONFIG_FILE))
@@ -212,10 +217,8 @@ namespace Accessory.Programming.Software
                     rijndaelCSP.IV = rfc2898.GetBytes(rijndaelCSP.BlockSize/8);
                     rijndaelCSP.Key = rfc2898.GetBytes(rijndaelCSP.KeySize/8);
                     Decrypt(encryptedXmlDoc, rijndaelCSP);
-                    string tempFile = Path.GetTempPath() + "config_temp.xml";
                     encryptedXmlDoc.Save(tempFile);
 			        
-			        XmlTextReader xmlConfig = null;
                 	xmlConfig = new XmlTextReader(tempFile);
 			        xmlConfig.WhitespaceHandling = WhitespaceHandling.None;
                     string deviceName = "";
@@ -495,8 +498,6 @@ namespace Accessory.Programming.Software
                         }
 			        }
 
-			        xmlConfig.Close();
-                    File.Delete(tempFile);
                     return true;
                 }
                 return false;
@@ -511,6 +512,15 @@ namespace Accessory.Programming.Software
                         MessageBoxButton.OK, MessageBoxImage.Hand);
                 }));
                 return false;
+            }
+            finally
+            {
+                // The decrypted copy is closed and deleted on every path.
+                if (xmlConfig != null)
+                {
+                    xmlConfig.Close();
+                }
+                File.Delete(tempFile);
             }
         }
 
@@ -534,166 +544,184 @@ namespace Accessory.Programming.Software
                     foreach (DirectoryInfo upakDir in dirList)
                     {
                         string upakFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + upakDir.Name + "\\" + upakDir.Name + ".lmx";
-                        if (File.Exists(upakFile))
+                        string tempFile = Path.GetTempPath() + "upak_temp.xml";
+                        XmlTextReader xmlUpak = null;
+
+                        try
                         {
-                            XmlDocument encryptedXmlDoc = new XmlDocument();
-                            encryptedXmlDoc.PreserveWhitespace = true;
-                            encryptedXmlDoc.Load(upakFile);
-                            RijndaelManaged rijndaelCSP = new RijndaelManaged();
-                            byte[] password = UnicodeEncoding.UTF8.GetBytes("<CONFIG_PASSWORD>");
-                            byte[] salt = UnicodeEncoding.UTF8.GetBytes("<CONFIG_SALT>");
-                            PasswordDeriveBytes rfc2898 = new PasswordDeriveBytes(password, salt);
-                            rijndaelCSP.IV = rfc2898.GetBytes(rijndaelCSP.BlockSize / 8);
-                            rijndaelCSP.Key = rfc2898.GetBytes(rijndaelCSP.KeySize / 8);
-                            Decrypt(encryptedXmlDoc, rijndaelCSP);
-                            string tempFile = Path.GetTempPath() + "upak_temp.xml";
-                            encryptedXmlDoc.Save(tempFile);
-
-                            XmlTextReader xmlUpak = null;
-                            xmlUpak = new XmlTextReader(tempFile);
-                            xmlUpak.WhitespaceHandling = WhitespaceHandling.None;
-                            PackageInfo upy = null;
-                            int atmelCounter = 0;
-
-                            while (xmlUpak.Read())
+                            if (File.Exists(upakFile))
                             {
-                                switch (xmlUpak.NodeType)
+                                XmlDocument encryptedXmlDoc = new XmlDocument();
+                                encryptedXmlDoc.PreserveWhitespace = true;
+                                encryptedXmlDoc.Load(upakFile);
+                                RijndaelManaged rijndaelCSP = new RijndaelManaged();
+                                byte[] password = UnicodeEncoding.UTF8.GetBytes("<CONFIG_PASSWORD>");
+                                byte[] salt = UnicodeEncoding.UTF8.GetBytes("<CONFIG_SALT>");
+                                PasswordDeriveBytes rfc2898 = new PasswordDeriveBytes(password, salt);
+                                rijndaelCSP.IV = rfc2898.GetBytes(rijndaelCSP.BlockSize / 8);
+                                rijndaelCSP.Key = rfc2898.GetBytes(rijndaelCSP.KeySize / 8);
+                                Decrypt(encryptedXmlDoc, rijndaelCSP);
+                                encryptedXmlDoc.Save(tempFile);
+
+                                xmlUpak = new XmlTextReader(tempFile);
+                                xmlUpak.WhitespaceHandling = WhitespaceHandling.None;
+                                PackageInfo upy = null;
+                                int atmelCounter = 0;
+
+                                while (xmlUpak.Read())
                                 {
-                                    case XmlNodeType.Element:
-                                        if (xmlUpak.Name == "UpgradePackage")
-                                        {
-                                            upy = new PackageInfo();
-                                            upy.upakName = upakDir.Name;
-                                        }
-                                        else if (xmlUpak.Name == "Product")
-                                        {
-                                            xmlUpak.Read();
-                                            if (xmlUpak.NodeType == XmlNodeType.Text)
+                                    switch (xmlUpak.NodeType)
+                                    {
+                                        case XmlNodeType.Element:
+                                            if (xmlUpak.Name == "UpgradePackage")
                                             {
-                                                upy.product = Convert.ToInt16(xmlUpak.Value);
+                                                upy = new PackageInfo();
+                                                upy.upakName = upakDir.Name;
                                             }
-                                        }
-                                        else if (xmlUpak.Name == "Version")
-                                        {
-                                            xmlUpak.Read();
-                                            if (xmlUpak.NodeType == XmlNodeType.Text)
+                                            else if (xmlUpak.Name == "Product")
                                             {
-                                                upy.version = xmlUpak.Value.Trim();
-                                            }
-                                        }
-                                        else if (xmlUpak.Name == "Atmel")
-                                        {
-                                            int fileCount = 0;
-                                            if (xmlUpak.GetAttribute("Count") != null)
-                                            {
-                                                fileCount = Convert.ToInt16(xmlUpak.GetAttribute("Count"));
-                                                upy.atmelInfo = new AtmelInfo[fileCount];
-                                            }
-                                            else
-                                            {
-                                                upy.atmelInfo = new AtmelInfo[1];
-                                                upy.atmelInfo[0] = new AtmelInfo();
-                                                if (xmlUpak.GetAttribute("Checksum") != null)
+                                                xmlUpak.Read();
+                                                if (xmlUpak.NodeType == XmlNodeType.Text)
                                                 {
-                                                    upy.atmelInfo[0].atmelFileChecksum = xmlUpak.GetAttribute("Checksum");
+                                                    upy.product = Convert.ToInt16(xmlUpak.Value);
+                                                }
+                                            }
+                                            else if (xmlUpak.Name == "Version")
+                                            {
+                                                xmlUpak.Read();
+                                                if (xmlUpak.NodeType == XmlNodeType.Text)
+                                                {
+                                                    upy.version = xmlUpak.Value.Trim();
+                                                }
+                                            }
+                                            else if (xmlUpak.Name == "Atmel")
+                                            {
+                                                int fileCount = 0;
+                                                if (xmlUpak.GetAttribute("Count") != null)
+                                                {
+                                                    fileCount = Convert.ToInt16(xmlUpak.GetAttribute("Count"));
+                                                    upy.atmelInfo = new AtmelInfo[fileCount];
                                                 }
                                                 else
                                                 {
-                                                    upy.atmelInfo[0].atmelFileChecksum = "N/A";
+                                                    upy.atmelInfo = new AtmelInfo[1];
+                                                    upy.atmelInfo[0] = new AtmelInfo();
+                                                    if (xmlUpak.GetAttribute("Checksum") != null)
+                                                    {
+                                                        upy.atmelInfo[0].atmelFileChecksum = xmlUpak.GetAttribute("Checksum");
+                                                    }
+                                                    else
+                                                    {
+                                                        upy.atmelInfo[0].atmelFileChecksum = "N/A";
+                                                    }
+                                                    xmlUpak.Read();
+                                                    if (xmlUpak.NodeType == XmlNodeType.Text)
+                                                    {
+                                                        upy.atmelInfo[0].atmelFWName = xmlUpak.Value.Trim();
+                                                    }
+                                                }
+                                            }
+                                            else if (xmlUpak.Name == "File")
+                                            {
+                                                upy.atmelInfo[atmelCounter] = new AtmelInfo();
+                                                if (xmlUpak.GetAttribute("fileCS") != null)
+                                                {
+                                                    upy.atmelInfo[atmelCounter].atmelFileChecksum = xmlUpak.GetAttribute("fileCS");
+                                                }
+                                                else
+                                                {
+                                                    upy.atmelInfo[atmelCounter].atmelFileChecksum = "N/A";
+                                                }
+                                                if (xmlUpak.GetAttribute("fwCS") != null)
+                                                {
+                                                    string[] checksums = xmlUpak.GetAttribute("fwCS").Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                                    for (int i = 0; i < checksums.Length; i++)
+                                                    {
+                                                        upy.atmelInfo[atmelCounter].atmelFWChecksum.Add(checksums[i].Trim());
+                                                    }
                                                 }
                                                 xmlUpak.Read();
                                                 if (xmlUpak.NodeType == XmlNodeType.Text)
                                                 {
-                                                    upy.atmelInfo[0].atmelFWName = xmlUpak.Value.Trim();
+                                                    upy.atmelInfo[atmelCounter].atmelFWName = xmlUpak.Value.Trim();
                                                 }
+                                                atmelCounter++;
                                             }
-                                        }
-                                        else if (xmlUpak.Name == "File")
-                                        {
-                                            upy.atmelInfo[atmelCounter] = new AtmelInfo();
-                                            if (xmlUpak.GetAttribute("fileCS") != null)
+                                            else if (xmlUpak.Name == "CSR")
                                             {
-                                                upy.atmelInfo[atmelCounter].atmelFileChecksum = xmlUpak.GetAttribute("fileCS");
-                                            }
-                                            else
-                                            {
-                                                upy.atmelInfo[atmelCounter].atmelFileChecksum = "N/A";
-                                            }
-                                            if (xmlUpak.GetAttribute("fwCS") != null)
-                                            {
-                                                string[] checksums = xmlUpak.GetAttribute("fwCS").Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                                                for (int i = 0; i < checksums.Length; i++)
+                                                if (xmlUpak.GetAttribute("Checksum") != null)
                                                 {
-                                                    upy.atmelInfo[atmelCounter].atmelFWChecksum.Add(checksums[i].Trim());
+                                                    upy.csrChecksum = xmlUpak.GetAttribute("Checksum");
+                                                }
+                                                else
+                                                {
+                                                    upy.csrChecksum = "N/A";
+                                                }
+                                                xmlUpak.Read();
+                                                if (xmlUpak.NodeType == XmlNodeType.Text)
+                                                {
+                                                    upy.csrFWName = xmlUpak.Value.Trim();
                                                 }
                                             }
-                                            xmlUpak.Read();
-                                            if (xmlUpak.NodeType == XmlNodeType.Text)
+                                            else if (xmlUpak.Name == "DSP")
                                             {
-                                                upy.atmelInfo[atmelCounter].atmelFWName = xmlUpak.Value.Trim();
+                                                if (xmlUpak.GetAttribute("Checksum") != null)
+                                                {
+                                                    upy.dspChecksum = xmlUpak.GetAttribute("Checksum");
+                                                }
+                                                else
+                                                {
+                                                    upy.dspChecksum = "N/A";
+                                                }
+                                                xmlUpak.Read();
+                                                if (xmlUpak.NodeType == XmlNodeType.Text)
+                                                {
+                                                    upy.dspFWName = xmlUpak.Value.Trim();
+                                                }
                                             }
-                                            atmelCounter++;
-                                        }
-                                        else if (xmlUpak.Name == "CSR")
-                                        {
-                                            if (xmlUpak.GetAttribute("Checksum") != null)
-                                            {
-                                                upy.csrChecksum = xmlUpak.GetAttribute("Checksum");
-                                            }
-                                            else
-                                            {
-                                                upy.csrChecksum = "N/A";
-                                            }
-                                            xmlUpak.Read();
-                                            if (xmlUpak.NodeType == XmlNodeType.Text)
-                                            {
-                                                upy.csrFWName = xmlUpak.Value.Trim();
-                                            }
-                                        }
-                                        else if (xmlUpak.Name == "DSP")
-                                        {
-                                            if (xmlUpak.GetAttribute("Checksum") != null)
-                                            {
-                                                upy.dspChecksum = xmlUpak.GetAttribute("Checksum");
-                                            }
-                                            else
-                                            {
-                                                upy.dspChecksum = "N/A";
-                                            }
-                                            xmlUpak.Read();
-                                            if (xmlUpak.NodeType == XmlNodeType.Text)
-                                            {
-                                                upy.dspFWName = xmlUpak.Value.Trim();
-                                            }
-                                        }
-                                        break;
-                                    case XmlNodeType.Text:
-                                    case XmlNodeType.Comment:
-                                    case XmlNodeType.EndElement:
-                                        break;
-                                    case XmlNodeType.Attribute:
-                                        break;
+                                            break;
+                                        case XmlNodeType.Text:
+                                        case XmlNodeType.Comment:
+                                        case XmlNodeType.EndElement:
+                                            break;
+                                        case XmlNodeType.Attribute:
+                                            break;
+                                    }
                                 }
-                            }
 
-                            xmlUpak.Close();
+                                if ((configInfo[upy.product].atmel == true && upy.atmelInfo == null))
+                                {
+                                    continue;
+                                }
+                                if ((configInfo[upy.product].csr == true) && ((!File.Exists(AppConstants.DEFAULT_UPGRADE_DIR + "\\" + upakDir.Name + "\\" + upy.csrFWName))
+                                    || (RetrieveMD5HashFromFile(AppConstants.DEFAULT_UPGRADE_DIR + "\\" + upakDir.Name + "\\" + upy.csrFWName) != upy.csrChecksum)))
+                                {
+                                    continue;
+                                }
+
+                                if (upakList[upy.product] == null)
+                                {
+                                    upakList[upy.product] = new List<PackageInfo>();
+                                }
+                                upakList[upy.product].Add(upy);
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            // A package that fails to load is reported and skipped, so the other
+                            // packages still load.
+                            Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
+                            CustomMessageBox.Show(string.Format("Error {0}: {1}", 1015, ex.Message), "APS",
+                                MessageBoxButton.OK, MessageBoxImage.Hand);
+                        }
+                        finally
+                        {
+                            // The decrypted copy is closed and deleted on every path.
+                            if (xmlUpak != null)
+                            {
+                                xmlUpak.Close();
+                            }
                             File.Delete(tempFile);
-
-                            if ((configInfo[upy.product].atmel == true && upy.atmelInfo == null))
-                            {
-                                continue;
-                            }
-                            if ((configInfo[upy.product].csr == true) && ((!File.Exists(AppConstants.DEFAULT_UPGRADE_DIR + "\\" + upakDir.Name + "\\" + upy.csrFWName))
-                                || (RetrieveMD5HashFromFile(AppConstants.DEFAULT_UPGRADE_DIR + "\\" + upakDir.Name + "\\" + upy.csrFWName) != upy.csrChecksum)))
-                            {
-                                continue;
-                            }
-
-                            if (upakList[upy.product] == null)
-                            {
-                                upakList[upy.product] = new List<PackageInfo>();
-                            }
-                            upakList[upy.product].Add(upy);
                         }
                     }
                 }
@@ -717,10 +745,11 @@ namespace Accessory.Programming.Software
 
             try
             {
-                FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-                MD5 md5 = new MD5CryptoServiceProvider();
-                hash = md5.ComputeHash(file);
-                file.Close();
+                using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read))
+                {
+                    MD5 md5 = new MD5CryptoServiceProvider();
+                    hash = md5.ComputeHash(file);
+                }
             }
             catch (Exception ex)
             {

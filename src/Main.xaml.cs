@@ -218,214 +218,218 @@ namespace Accessory.Programming.Software
                      // BeginInit and EndInit bracket all tree edits so the control is updated once
                      // at the end.
                      mainTrv.BeginInit();
-
-                     if (mainTrv.Items.Count > 0)
+                     try
                      {
-                         string portName = null;
-                         ItemCollection ic = mainTrv.Items;
-                         RootNode root = null;
-                         TypeNode tn = null;
-                         GroupNode gn = null;
-                         DeviceNode dn = null;
-                         string trvText = "";
-                         Dictionary<string, DeviceNode> existingPorts = new Dictionary<string, DeviceNode>();
-
-                         //find any products that need to be hooked up to a group
-                         DeviceInfo.ParseConfiguration();
-
-                         foreach (RootNode r in ic)
+                         if (mainTrv.Items.Count > 0)
                          {
-                             root = (RootNode)r;
-                             ObservableCollection<TypeNode> rootIC = root.Types;
-                             foreach (TypeNode t in rootIC)
+                             string portName = null;
+                             ItemCollection ic = mainTrv.Items;
+                             RootNode root = null;
+                             TypeNode tn = null;
+                             GroupNode gn = null;
+                             DeviceNode dn = null;
+                             string trvText = "";
+                             Dictionary<string, DeviceNode> existingPorts = new Dictionary<string, DeviceNode>();
+
+                             //find any products that need to be hooked up to a group
+                             DeviceInfo.ParseConfiguration();
+
+                             foreach (RootNode r in ic)
                              {
-                                 tn = (TypeNode)t;
-                                 ObservableCollection<GroupNode> tnIC = tn.Groups;
-                                 foreach (GroupNode g in tnIC)
+                                 root = (RootNode)r;
+                                 ObservableCollection<TypeNode> rootIC = root.Types;
+                                 foreach (TypeNode t in rootIC)
                                  {
-                                     gn = (GroupNode)g;
-                                     ObservableCollection<DeviceNode> gnIC = gn.Devices;
-                                     // A copy is walked, because stale devices are removed from
-                                     // the group below.
-                                     foreach (DeviceNode d in new List<DeviceNode>(gnIC))
+                                     tn = (TypeNode)t;
+                                     ObservableCollection<GroupNode> tnIC = tn.Groups;
+                                     foreach (GroupNode g in tnIC)
                                      {
-                                         dn = (DeviceNode)d;
-
-                                         if (tn.Text == AppConstants.COM_USB)
+                                         gn = (GroupNode)g;
+                                         ObservableCollection<DeviceNode> gnIC = gn.Devices;
+                                         // A copy is walked, because stale devices are removed from
+                                         // the group below.
+                                         foreach (DeviceNode d in new List<DeviceNode>(gnIC))
                                          {
-                                             portName = dn.PortName;
-                                             trvText = portName + AppConstants.BULLET + dn.Product.productName;
-                                         }
-                                         else if (tn.Text == AppConstants.COM_BLUETOOTH)
-                                         {
-                                             portName = dn.PortName;
-                                             trvText = dn.Address + "," + portName + AppConstants.BULLET + dn.Product.productName;
+                                             dn = (DeviceNode)d;
 
-                                             // The friendly name is appended only when it is
-                                             // non-empty. This must match the rule used to build
-                                             // the text from configInfo below, or every device
-                                             // compares as changed.
-                                             if (dn.ServiceRecord.FriendlyName != "")
+                                             if (tn.Text == AppConstants.COM_USB)
                                              {
-                                                 trvText += AppConstants.BULLET + dn.ServiceRecord.FriendlyName;
+                                                 portName = dn.PortName;
+                                                 trvText = portName + AppConstants.BULLET + dn.Product.productName;
                                              }
-                                         }
+                                             else if (tn.Text == AppConstants.COM_BLUETOOTH)
+                                             {
+                                                 portName = dn.PortName;
+                                                 trvText = dn.Address + "," + portName + AppConstants.BULLET + dn.Product.productName;
 
-                                         // A device whose stored text no longer matches its
-                                         // current port, address, product and friendly name, or
-                                         // that is no longer among the accessories found present
-                                         // now, is taken out of its group. It is kept by port name
-                                         // so it can be reattached under its new text. A second
-                                         // stale device on the same port makes Add throw, and the
-                                         // catch below reports it.
-                                         if (dn.Text != trvText || !dn.Product.dAccy.Exists(a => a.RS232Info.PortName == portName && a.RS232Info.Type == tn.Text))
-                                         {
-                                             existingPorts.Add(portName, dn);
+                                                 // The friendly name is appended only when it is
+                                                 // non-empty. This must match the rule used to build
+                                                 // the text from configInfo below, or every device
+                                                 // compares as changed.
+                                                 if (dn.ServiceRecord.FriendlyName != "")
+                                                 {
+                                                     trvText += AppConstants.BULLET + dn.ServiceRecord.FriendlyName;
+                                                 }
+                                             }
 
-                                             gn.Devices.Remove(dn);
+                                             // A device whose stored text no longer matches its
+                                             // current port, address, product and friendly name, or
+                                             // that is no longer among the accessories found present
+                                             // now, is taken out of its group. It is kept by port name
+                                             // so it can be reattached under its new text; of two stale
+                                             // devices on the same port, the later one is kept.
+                                             if (dn.Text != trvText || !dn.Product.dAccy.Exists(a => a.RS232Info.PortName == portName && a.RS232Info.Type == tn.Text))
+                                             {
+                                                 existingPorts[portName] = dn;
+
+                                                 gn.Devices.Remove(dn);
+                                             }
                                          }
                                      }
                                  }
                              }
-                         }
 
-                         DeviceNode deviceNode = null;
+                             DeviceNode deviceNode = null;
 
-                         // Every accessory present is reattached, added or shown again.
-                         {
-                             foreach (ProductInfo product in configInfo)
+                             // Every accessory present is reattached, added or shown again.
                              {
-                                 foreach (DiscoveredAccessory da in product.dAccy)
+                                 foreach (ProductInfo product in configInfo)
                                  {
-                                     trvText = "";
-
-                                     if (da.RS232 == true)
+                                     foreach (DiscoveredAccessory da in product.dAccy)
                                      {
-                                         if (da.RS232Info.Type == AppConstants.COM_USB)
+                                         trvText = "";
+
+                                         if (da.RS232 == true)
                                          {
-                                             portName = da.RS232Info.PortName;
-                                             trvText = portName + AppConstants.BULLET + product.productName;
-                                         }
-                                         else if (da.RS232Info.Type == AppConstants.COM_BLUETOOTH)
-                                         {
-                                             portName = da.RS232Info.PortName;
-                                             trvText = da.RS232Info.BluetoothInfo.Address + "," + portName + AppConstants.BULLET + product.productName;
-
-                                             if (da.RS232Info.BluetoothInfo.FriendlyName != "")
-                                             {
-                                                 trvText += AppConstants.BULLET + da.RS232Info.BluetoothInfo.FriendlyName;
-                                             }
-                                         }
-
-                                         // Devices are matched by their full display text, so the
-                                         // text format here and at the top of this method must
-                                         // stay identical.
-                                         deviceNode = FindDevice(ic, trvText);
-
-                                         if (deviceNode == null) //add product node
-                                         {
-                                             // A stale node for the same port is reused with its
-                                             // new text and moved to the group for its own type
-                                             // and product, not recreated.
-                                             if (existingPorts.ContainsKey(portName)) //add existing product to this group
-                                             {
-                                                 existingPorts[portName].Text = trvText;
-                                                 GroupNode insertNode = GetProductNode(FindDeviceType(ic, existingPorts[portName].Type), existingPorts[portName].Product.ProductID);
-                                                 existingPorts[portName].Parent = insertNode;
-                                                 insertNode.Devices.Add(existingPorts[portName]);
-                                                 insertNode.IsVisible = true;
-                                                 insertNode.IsExpanded = true;
-                                             }
-                                             else //no existing product nodes, create new
-                                             {
-                                                 gn = GetProductNode(FindDeviceType(ic, da.RS232Info.Type), product.ProductID);
-
-                                                 // No group exists for this type and product, so the
-                                                 // accessory is left out of the tree.
-                                                 if (gn == null)
-                                                 {
-                                                     continue;
-                                                 }
-
-                                                 NodeType usbNode = null;
-
-                                                 if (da.RS232Info.Type == AppConstants.COM_USB)
-                                                 {
-                                                     usbNode = NodeType.USB;
-                                                 }
-                                                 else if (da.RS232Info.Type == AppConstants.COM_BLUETOOTH)
-                                                 {
-                                                     usbNode = NodeType.BLUETOOTH;
-                                                 }
-
-                                                 DeviceNode dn2 = new DeviceNode(trvText, usbNode, product, portName, da.RS232Info.BluetoothInfo);
-
-                                                 dn2.Parent = gn;
-                                                 gn.Devices.Add(dn2);
-                                                 gn.IsVisible = true;
-                                                 gn.IsExpanded = true;
-                                             }
-
                                              if (da.RS232Info.Type == AppConstants.COM_USB)
                                              {
-                                                 enableAppMenuItem(AppConstants.COM_USB);
+                                                 portName = da.RS232Info.PortName;
+                                                 trvText = portName + AppConstants.BULLET + product.productName;
                                              }
                                              else if (da.RS232Info.Type == AppConstants.COM_BLUETOOTH)
                                              {
-                                                 enableAppMenuItem(AppConstants.COM_BLUETOOTH);
-                                             }
-                                         }
-                                         else
-                                         {
-                                             // An existing match is made visible along with its
-                                             // group, type and root. The chain assumes device
-                                             // under group under type under root.
-                                             deviceNode.IsVisible = true;
-                                             TypeNode parentNode = deviceNode.Parent.Parent as TypeNode;
-                                             parentNode.IsVisible = true;
-                                             RootNode anyRoot = parentNode.Parent as RootNode;
-                                             anyRoot.IsVisible = true;
+                                                 portName = da.RS232Info.PortName;
+                                                 trvText = da.RS232Info.BluetoothInfo.Address + "," + portName + AppConstants.BULLET + product.productName;
 
-                                             GroupNode productNode2 = deviceNode.Parent as GroupNode;
-                                             if (productNode2 != null)
+                                                 if (da.RS232Info.BluetoothInfo.FriendlyName != "")
+                                                 {
+                                                     trvText += AppConstants.BULLET + da.RS232Info.BluetoothInfo.FriendlyName;
+                                                 }
+                                             }
+
+                                             // Devices are matched by their full display text, so the
+                                             // text format here and at the top of this method must
+                                             // stay identical.
+                                             deviceNode = FindDevice(ic, trvText);
+
+                                             if (deviceNode == null) //add product node
                                              {
-                                                 productNode2.IsVisible = true;
-                                                 productNode2.IsExpanded = true;
+                                                 // A stale node for the same port is reused with its
+                                                 // new text and moved to the group for its own type
+                                                 // and product, not recreated.
+                                                 if (existingPorts.ContainsKey(portName)) //add existing product to this group
+                                                 {
+                                                     existingPorts[portName].Text = trvText;
+                                                     GroupNode insertNode = GetProductNode(FindDeviceType(ic, existingPorts[portName].Type), existingPorts[portName].Product.ProductID);
+                                                     existingPorts[portName].Parent = insertNode;
+                                                     insertNode.Devices.Add(existingPorts[portName]);
+                                                     insertNode.IsVisible = true;
+                                                     insertNode.IsExpanded = true;
+                                                 }
+                                                 else //no existing product nodes, create new
+                                                 {
+                                                     gn = GetProductNode(FindDeviceType(ic, da.RS232Info.Type), product.ProductID);
+
+                                                     // No group exists for this type and product, so the
+                                                     // accessory is left out of the tree.
+                                                     if (gn == null)
+                                                     {
+                                                         continue;
+                                                     }
+
+                                                     NodeType usbNode = null;
+
+                                                     if (da.RS232Info.Type == AppConstants.COM_USB)
+                                                     {
+                                                         usbNode = NodeType.USB;
+                                                     }
+                                                     else if (da.RS232Info.Type == AppConstants.COM_BLUETOOTH)
+                                                     {
+                                                         usbNode = NodeType.BLUETOOTH;
+                                                     }
+
+                                                     DeviceNode dn2 = new DeviceNode(trvText, usbNode, product, portName, da.RS232Info.BluetoothInfo);
+
+                                                     dn2.Parent = gn;
+                                                     gn.Devices.Add(dn2);
+                                                     gn.IsVisible = true;
+                                                     gn.IsExpanded = true;
+                                                 }
+
+                                                 if (da.RS232Info.Type == AppConstants.COM_USB)
+                                                 {
+                                                     enableAppMenuItem(AppConstants.COM_USB);
+                                                 }
+                                                 else if (da.RS232Info.Type == AppConstants.COM_BLUETOOTH)
+                                                 {
+                                                     enableAppMenuItem(AppConstants.COM_BLUETOOTH);
+                                                 }
+                                             }
+                                             else
+                                             {
+                                                 // An existing match is made visible along with its
+                                                 // group, type and root. The chain assumes device
+                                                 // under group under type under root.
+                                                 deviceNode.IsVisible = true;
+                                                 TypeNode parentNode = deviceNode.Parent.Parent as TypeNode;
+                                                 parentNode.IsVisible = true;
+                                                 RootNode anyRoot = parentNode.Parent as RootNode;
+                                                 anyRoot.IsVisible = true;
+
+                                                 GroupNode productNode2 = deviceNode.Parent as GroupNode;
+                                                 if (productNode2 != null)
+                                                 {
+                                                     productNode2.IsVisible = true;
+                                                     productNode2.IsExpanded = true;
+                                                 }
                                              }
                                          }
                                      }
                                  }
                              }
-                         }
 
-                         //hide any USB/Bluetooth product nodes with no children
-                         foreach (RootNode r in ic)
-                         {
-                             root = (RootNode)r;
-                             ObservableCollection<TypeNode> rootIC = root.Types;
-                             foreach (TypeNode typ in rootIC)
+                             //hide any USB/Bluetooth product nodes with no children
+                             foreach (RootNode r in ic)
                              {
-                                 tn = (TypeNode)typ;
-                                 ObservableCollection<GroupNode> tnIC2 = tn.Groups;
-
-                                 // Product groups are hidden, not removed, when their Devices
-                                 // list is empty, so GetProductNode still finds them for an
-                                 // accessory plugged in later. Discovered Bluetooth devices
-                                 // (BtAddress set) hold no DeviceNode and stay shown.
-                                 for (int i = tnIC2.Count - 1; i >= 0; i--)
+                                 root = (RootNode)r;
+                                 ObservableCollection<TypeNode> rootIC = root.Types;
+                                 foreach (TypeNode typ in rootIC)
                                  {
-                                     gn = (GroupNode)tnIC2[i];
+                                     tn = (TypeNode)typ;
+                                     ObservableCollection<GroupNode> tnIC2 = tn.Groups;
 
-                                     if (gn.Devices.Count == 0 && gn.BtAddress == null)
+                                     // Product groups are hidden, not removed, when their Devices
+                                     // list is empty, so GetProductNode still finds them for an
+                                     // accessory plugged in later. Discovered Bluetooth devices
+                                     // (BtAddress set) hold no DeviceNode and stay shown.
+                                     for (int i = tnIC2.Count - 1; i >= 0; i--)
                                      {
-                                         gn.IsVisible = false;
+                                         gn = (GroupNode)tnIC2[i];
+
+                                         if (gn.Devices.Count == 0 && gn.BtAddress == null)
+                                         {
+                                             gn.IsVisible = false;
+                                         }
                                      }
                                  }
                              }
                          }
                      }
-
-                     mainTrv.EndInit();
+                     finally
+                     {
+                         // Ended even when an edit throws, so the tree is not left in initialization.
+                         mainTrv.EndInit();
+                     }
                  }));
                 UpdateStatusBar("", null);
             }
@@ -575,6 +579,8 @@ namespace Accessory.Programming.Software
                 catch (Exception ex)
                 {
                     statusBarTimerStop = true;
+                    // The port is released, so a later connect to it does not fail.
+                    AccyUtils.DisconnectRS232(ref Main.currentDevice);
                     Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
                     this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { apsUtils.CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, AppConstants.APP_TITLE, MessageBoxButton.OK, MessageBoxImage.Error); }));
                 }
@@ -773,6 +779,12 @@ namespace Accessory.Programming.Software
                 catch (Exception ex)
                 {
                     statusBarTimerStop = true;
+                    // The data handler and the port are released, as on the normal exit.
+                    if (currentDevice != null)
+                    {
+                        currentDevice.dataReceivedEvent -= new SerialDataReceivedEventHandler(ReadUSBData);
+                        AccyUtils.DisconnectRS232(ref Main.currentDevice);
+                    }
                     Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
                     this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { apsUtils.CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, AppConstants.APP_TITLE, MessageBoxButton.OK, MessageBoxImage.Error); }));
                 }

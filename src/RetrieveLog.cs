@@ -36,6 +36,7 @@ namespace Accessory.Programming.Software
         private byte[] logData;
         private int logDataCounter = 0;
         private bool logRetrieved = false;
+        private byte[] rxPending = new byte[0];  //the bytes of a frame that a former read left unfinished
         public TextBlock sbControl;
         private int sbCounter = 0;
         string groupName;
@@ -399,12 +400,14 @@ namespace Accessory.Programming.Software
                 byte[] rxBuffer = null;
 
                 // BytesToRead is sampled once, so only the bytes present at that moment are read
-                // in this event.
+                // in this event, after those of a frame that a former event left unfinished.
                 if ((rxBytes = ((SerialPort)sender).BytesToRead) > 0)
                 {
-                    rxBuffer = new byte[rxBytes];
+                    rxBuffer = new byte[rxPending.Length + rxBytes];
+                    Array.Copy(rxPending, rxBuffer, rxPending.Length);
 
-                    ((SerialPort)sender).Read(rxBuffer, 0, rxBytes);
+                    ((SerialPort)sender).Read(rxBuffer, rxPending.Length, rxBytes);
+                    rxPending = new byte[0];
 
                     if (rxBuffer != null)
                     {
@@ -455,6 +458,15 @@ namespace Accessory.Programming.Software
                     // partial input.
                     if (AccyUtils.buffer_peek_u8(rxBuffer, ref buffer_offset, ref buffer_length, ref rxByte) == 0 && (rxByte == 0xF8 || rxByte == 0xFB))
                     {
+                        // A frame whose bytes have not all arrived yet is kept for the next event:
+                        // the 8-byte header (payload length at 6-7), the payload and the 2-byte CRC.
+                        if (buffer_length < 8 || (rxBuffer[buffer_offset + 1] == 0x00 && buffer_length < 10 + ((rxBuffer[buffer_offset + 6] << 8) | rxBuffer[buffer_offset + 7])))
+                        {
+                            rxPending = new byte[buffer_length];
+                            Array.Copy(rxBuffer, buffer_offset, rxPending, 0, buffer_length);
+                            break;
+                        }
+
                         // The two leading bytes are read as one 16-bit value, and only the value
                         // 0xF800 is treated as a frame. Other values fall through with those two
                         // bytes already consumed, and scanning continues after them.

@@ -64,6 +64,11 @@ namespace Accessory.Programming.Software
         /// sets it to null before a request and polls it for non-null.
         /// </summary>
         private byte[] deviceInfo = null;
+        /// <summary>
+        /// The bytes of a frame that had not all arrived when the last DataReceived event was
+        /// parsed. ReadUSBData puts them ahead of the next event's bytes.
+        /// </summary>
+        private byte[] rxPending = new byte[0];
 
         private delegate void OneArgDelegate(string str);
 
@@ -173,8 +178,8 @@ namespace Accessory.Programming.Software
         /// <param name="ea">Holds info about the event.</param>
         private void ReadUSBData(object sender, EventArgs ea)
         {
-            // Reads exactly the bytes buffered at the moment of the event and parses them as one
-            // chunk. Each event is handled independently of earlier ones.
+            // Reads the bytes buffered at the moment of the event, after the bytes of an unfinished
+            // frame that an earlier event left in rxPending, and parses them as one chunk.
             try
             {
                 int count = 0;
@@ -182,8 +187,10 @@ namespace Accessory.Programming.Software
 
                 if ((count = ((System.IO.Ports.SerialPort)sender).BytesToRead) > 0)
                 {
-                    rxData = new byte[count];
-                    ((System.IO.Ports.SerialPort)sender).Read(rxData, 0, count);
+                    rxData = new byte[rxPending.Length + count];
+                    Array.Copy(rxPending, rxData, rxPending.Length);
+                    ((System.IO.Ports.SerialPort)sender).Read(rxData, rxPending.Length, count);
+                    rxPending = new byte[0];
 
                     if (rxData != null)
                     {
@@ -232,6 +239,15 @@ namespace Accessory.Programming.Software
                     // the next candidate start byte instead of giving up on the whole buffer.
                     if ((AccyUtils.buffer_peek_u8(rxBuffer, ref pos, ref bufferLen, ref dataMute) == 0) && ((dataMute == 0xF8) || (dataMute == 0xFB)))
                     {
+                        // A frame whose bytes have not all arrived yet is kept for the next event:
+                        // the 8-byte header (data length at 6-7), the data and the 2-byte checksum.
+                        if ((bufferLen < 8) || ((rxBuffer[pos + 1] == 0x00) && (bufferLen < 10 + ((rxBuffer[pos + 6] << 8) | rxBuffer[pos + 7]))))
+                        {
+                            rxPending = new byte[bufferLen];
+                            Array.Copy(rxBuffer, pos, rxPending, 0, bufferLen);
+                            break;
+                        }
+
                         //APACHE handshake
                         AccyUtils.buffer_read_u16(rxBuffer, ref pos, ref bufferLen, ref Opco);
                         
@@ -797,6 +813,7 @@ namespace Accessory.Programming.Software
                 // The tool's presence is verified by file path under the registry "Path" value,
                 // because the key can exist after the files are gone.
                 string keyPath2 = (string)key.GetValue("Path") + "\\bin\\batchisp.exe";
+                key.Close();
                 if (!File.Exists(keyPath2))
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
@@ -954,6 +971,7 @@ namespace Accessory.Programming.Software
                 string upgradeFileName = string.Empty;
                 int timeKeeper = 0;
                 int count2 = 0;
+                FileStream fis = null;
                 FileInfo logFileInfo = new FileInfo(AppConstants.DEFAULT_INSTALL_DIR + "\\testlog.txt");
                 // CreateText truncates any existing log, so the log only holds the latest run.
                 StreamWriter w = logFileInfo.CreateText();
@@ -1293,7 +1311,7 @@ namespace Accessory.Programming.Software
                                             // It is also what reports the device as failed after
                                             // the loop.
                                             bool sendReset = false;
-                                            FileStream fis = null;
+                                            fis = null;
                                             int timeout = 0;
                                             bool reset = false;
 
@@ -1304,19 +1322,16 @@ namespace Accessory.Programming.Software
                                                 AccyUtils.EnterAtmelDFUMode(upgradeDevice);
 
                                                 // wait until the device reports that it entered Atmel DFU mode
-                                                this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
+                                                for (timeKeeper = 0; timeKeeper < 20000; timeKeeper += 1000)
                                                 {
-                                                    for (timeKeeper = 0; timeKeeper < 20000; timeKeeper += 1000)
+                                                    if (transferComplete)
                                                     {
-                                                        if (transferComplete)
-                                                        {
-                                                            w.WriteLine("Device entered Atmel DFU mode successfully: " + DateTime.Now.ToString("hh:mm:ss_MMddyyyy") + Environment.NewLine);
-                                                            w.Flush();
-                                                            break;
-                                                        }
-                                                        System.Threading.Thread.Sleep(1000);
+                                                        w.WriteLine("Device entered Atmel DFU mode successfully: " + DateTime.Now.ToString("hh:mm:ss_MMddyyyy") + Environment.NewLine);
+                                                        w.Flush();
+                                                        break;
                                                     }
-                                                }));
+                                                    System.Threading.Thread.Sleep(1000);
+                                                }
 
                                                 if (timeKeeper == 20000)
                                                 {
@@ -1423,13 +1438,13 @@ namespace Accessory.Programming.Software
 
                                                     useBuffer.Add(temp);
 
-                                                    // A block closes after 4096 bytes or on a short
-                                                    // read, which marks the end of the file. Example: a
+                                                    // A block closes after 4096 bytes or once the file
+                                                    // has been read to its end. Example: a
                                                     // 10000-byte file gives blocks of 4096, 4096 and
                                                     // 1808 bytes at offsets 0, 4096 and 8192. The last
                                                     // block ends with a 16-byte read because 1808 = 14 ×
                                                     // 128 + 16.
-                                                    if (curLen == 4096 || (len > 0 && len < 128))
+                                                    if (curLen == 4096 || cumlLen == fileLen)
                                                     {
                                                         // The CRC is chained, with each block seeded by the
                                                         // previous block's result. The device therefore
@@ -1724,6 +1739,8 @@ namespace Accessory.Programming.Software
                                             device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                             w.WriteLine("Unable to enter DSP DFU: " + DateTime.Now.ToString("hh:mm:ss_MMddyyyy") + Environment.NewLine);
                                             w.Flush();
+                                            upgradeDevice.dataReceivedEvent -= new System.IO.Ports.SerialDataReceivedEventHandler(ReadUSBData);
+                                            AccyUtils.DisconnectRS232(ref upgradeDevice);
                                             continue;
                                         }
 
@@ -1768,10 +1785,12 @@ namespace Accessory.Programming.Software
                                             device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                             w.WriteLine("DSP failed to upgrade: " + DateTime.Now.ToString("hh:mm:ss_MMddyyyy") + Environment.NewLine);
                                             w.Flush();
+                                            upgradeDevice.dataReceivedEvent -= new System.IO.Ports.SerialDataReceivedEventHandler(ReadUSBData);
+                                            AccyUtils.DisconnectRS232(ref upgradeDevice);
                                             continue;
                                         }
 
-                                        FileStream fis = new FileStream(upgradeFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                                        fis = new FileStream(upgradeFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                                         byte[] fileBuffer = new byte[128];
                                         AccyUtils.BytesBuilder useBuffer = new AccyUtils.BytesBuilder();
                                         uint fileLength = (uint)fis.Length;
@@ -1799,7 +1818,7 @@ namespace Accessory.Programming.Software
                                             // Block handling is the same as in the Atmel transfer:
                                             // 4096-byte blocks, a chained CRC, and an offset that
                                             // advances only on acknowledgement.
-                                            if (curLen == 4096 || (len > 0 && len < 128))
+                                            if (curLen == 4096 || cumlLength == fileLength)
                                             {
                                                 Checksum = AccyUtils.CalculateCRC(useBuffer.GetBytes(), curLen, Checksum);
 
@@ -1900,6 +1919,8 @@ namespace Accessory.Programming.Software
                                         // to the next device.
                                         if (err)
                                         {
+                                            upgradeDevice.dataReceivedEvent -= new System.IO.Ports.SerialDataReceivedEventHandler(ReadUSBData);
+                                            AccyUtils.DisconnectRS232(ref upgradeDevice);
                                             continue;
                                         }
 
@@ -1932,6 +1953,8 @@ namespace Accessory.Programming.Software
                                             device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                                             w.WriteLine("DSP failed to upgrade: " + DateTime.Now.ToString("hh:mm:ss_MMddyyyy") + Environment.NewLine);
                                             w.Flush();
+                                            upgradeDevice.dataReceivedEvent -= new System.IO.Ports.SerialDataReceivedEventHandler(ReadUSBData);
+                                            AccyUtils.DisconnectRS232(ref upgradeDevice);
                                             continue;
                                         }
                                         totalTimeElapsed += (ulong)Main.configInfo[productNode.ProductID].dspUpgradeTime;
@@ -2060,16 +2083,20 @@ namespace Accessory.Programming.Software
 
                                         count2 = 0;
                                         upgradeFileName = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.csrFWName;
+                                        // The handlers are attached once for the CSR phase and kept,
+                                        // so the same instances are removed after it.
+                                        ElapsedEventHandler csrDriverHandler = (object sender, ElapsedEventArgs args) => csrDriverTimer_Elapsed(sender);
+                                        ElapsedEventHandler csrManualResetHandler = (object sender, ElapsedEventArgs args) => csrManualResetTimer_Elapsed(sender, device);
+                                        csrDriverTimer.Elapsed += csrDriverHandler;
+                                        csrManualResetTimer.Elapsed += csrManualResetHandler;
                                         while (count2 < 5)
                                         {
                                             // The wizard is watched while UpgradeCSR blocks, so a
                                             // "no module" message or a manual-reset prompt can end
                                             // the wizard instead of leaving it open.
-                                            csrDriverTimer.Elapsed += (object sender, ElapsedEventArgs args) => csrDriverTimer_Elapsed(sender);
                                             csrDriverTimer.Start();
                                             if (Main.configInfo[productNode.ProductID].csrManualReset)
                                             {
-                                                csrManualResetTimer.Elapsed += (object sender, ElapsedEventArgs args) => csrManualResetTimer_Elapsed(sender, device);
                                                 csrManualResetTimer.Start();
                                             }
                                             // Blocks until the external CSR upgrade finishes or
@@ -2131,22 +2158,23 @@ namespace Accessory.Programming.Software
                                             }
                                         }
 
-                                        // Both timers are stopped after the CSR phase so they do
-                                        // not keep polling for the wizard during the next device.
+                                        // Both timers are stopped and their handlers removed after
+                                        // the CSR phase so they do not keep polling for the wizard
+                                        // during the next device.
                                         if (csrDriverTimer.Enabled)
                                         {
                                             //This is just in case the "CSR Upgrade" exe stays hanging
                                             //we don't want these timers to hang around for any longer or interfere with the upgrade process
                                             csrDriverTimer.Stop();
-                                            csrDriverTimer.Elapsed -= (object sender, ElapsedEventArgs args) => csrDriverTimer_Elapsed(sender);
                                         }
+                                        csrDriverTimer.Elapsed -= csrDriverHandler;
                                         if (csrManualResetTimer.Enabled)
                                         {
                                             //This is just in case the "CSR Upgrade" exe stays hanging
                                             //we don't want these timers to hang around for any longer or interfere with the upgrade process
                                             csrManualResetTimer.Stop();
-                                            csrManualResetTimer.Elapsed -= (object sender, ElapsedEventArgs args) => csrManualResetTimer_Elapsed(sender, device);
                                         }
+                                        csrManualResetTimer.Elapsed -= csrManualResetHandler;
                                         if ((count2 == 5) || (!device.IsDeviceUpgraded))
                                         {
                                             // never got back to CDC mode or went through all upgrade attempts
@@ -2212,6 +2240,10 @@ namespace Accessory.Programming.Software
                         }
                         catch (Exception)
                         {
+                            if (fis != null)
+                            {
+                                fis.Close();
+                            }
                             upgradeTimer.Stop();
                             device.ImagePath = "Images\\Error.png";
                             device.ErrorNumber = 1015;
@@ -2248,33 +2280,28 @@ namespace Accessory.Programming.Software
             {
                 bool connected = false;
 
-                this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
+                // Waits 15 s for the device to settle, then tries to reopen the port up to 10
+                // times, 2 s apart. On success it re-attaches the receive handler and
+                // re-enters test mode, so the caller's retry starts from the same state as the
+                // first attempt.
+                Thread.Sleep(15000);
+                int count = 10;
+                for (int i = 0; i < count; i++)
                 {
-                    // Waits 15 s for the device to settle, then tries to reopen the port up to 10
-                    // times, 2 s apart. On success it re-attaches the receive handler and
-                    // re-enters test mode, so the caller's retry starts from the same state as the
-                    // first attempt.
-                    Thread.Sleep(15000);
-                    int count = 10;
-                    for (int i = 0; i < count; i++)
+                    AccyUtils.DisconnectRS232(ref upgradeDevice);
+                    connected = AccyUtils.ConnectRS232(ref upgradeDevice, portName, 115200, 8, System.IO.Ports.Parity.None, System.IO.Ports.StopBits.One);
+
+                    if (connected)
                     {
-                        AccyUtils.DisconnectRS232(ref upgradeDevice);
-                        connected = AccyUtils.ConnectRS232(ref upgradeDevice, portName, 115200, 8, System.IO.Ports.Parity.None, System.IO.Ports.StopBits.One);
+                        upgradeDevice.dataReceivedEvent += new System.IO.Ports.SerialDataReceivedEventHandler(ReadUSBData);
+                        AccyUtils.EnterAtmelTestMode(upgradeDevice);
 
-                        if (connected)
-                        {
-                            upgradeDevice.dataReceivedEvent += new System.IO.Ports.SerialDataReceivedEventHandler(ReadUSBData);
-                            AccyUtils.EnterAtmelTestMode(upgradeDevice);
-
-                            break;
-                        }
-
-                        Thread.Sleep(2000);
+                        break;
                     }
-                }));
 
-                // connected is written inside the synchronous Invoke, so it already holds the
-                // result when this line is reached.
+                    Thread.Sleep(2000);
+                }
+
                 return connected;
             }
             catch (Exception)
