@@ -8,7 +8,7 @@ using accyUtils;
 namespace Accessory.Programming.Software
 {
     /// <summary>
-    /// Interaction logic for MainWindow.xaml
+    /// Interaction logic for Main.xaml
     /// </summary>
     public partial class Main : Window
     {
