@@ -43,7 +43,7 @@ namespace Accessory.Programming.Software
                         #region OBTAIN HARDWARE REV
                         // An empty list, a first version shorter than 9 characters or any mismatch
                         // all count as failure here.
-                        if (!verifyHarewareRevision(devList))
+                        if (!verifyHardwareRevision(devList))
                         {
                             UpdateStatusBar("", null);
                             // With one device the user can supply the revision by hand; with
@@ -51,11 +51,11 @@ namespace Accessory.Programming.Software
                             // refused.
                             if (devList.Count == 1)
                             {
-                                HardwareRevisionDialog gd = new HardwareRevisionDialog();
-                                gd.ShowDialog();
+                                HardwareRevisionDialog revisionDialog = new HardwareRevisionDialog();
+                                revisionDialog.ShowDialog();
                                 // Closing or cancelling the dialog with no revision abandons the
                                 // upgrade before any panel is opened.
-                                if (string.IsNullOrEmpty(gd.Revision))
+                                if (string.IsNullOrEmpty(revisionDialog.Revision))
                                 {
                                     return;
                                 }
@@ -66,7 +66,7 @@ namespace Accessory.Programming.Software
                                     // gives "R00.B0.00", which is 9 characters, and reading it
                                     // back yields "B". Only the first character of a longer entry
                                     // is read back.
-                                    devList[0].Version = "R00." + gd.Revision + "0.00";
+                                    devList[0].Version = "R00." + revisionDialog.Revision + "0.00";
                                 }
                             }
                             else
@@ -359,7 +359,7 @@ namespace Accessory.Programming.Software
             return string.Empty;
         }
 
-        private bool verifyHarewareRevision(List<DeviceNode> devList)
+        private bool verifyHardwareRevision(List<DeviceNode> devList)
         {
             try
             {
@@ -569,16 +569,16 @@ namespace Accessory.Programming.Software
                             // Protocol version 0 reads the whole configuration with one 0x84
                             // command with no index. Later versions send one indexed 0x84 read for
                             // each editable element of this product and of every product.
-                            if(configInfo[(int) apsInfo.product].acmpVer == 0)
+                            if(configInfo[apsInfo.product].acmpVer == 0)
                             {
                                 byte[] cmd = new byte[1];
-                                AccyUtils.writeByte(cmd, 0, (byte)0x84);
+                                AccyUtils.writeByte(cmd, 0, 0x84);
 
                                 // Nine bytes are reserved for the request framing around the
                                 // command payload: 10 bytes for one byte, 12 for three.
                                 byte[] pkt = new byte[9 + cmd.Length];
 
-                                AccyUtils.ConstructACMPRequest(pkt, (byte) 0, (byte) 0, (byte) 0, cmd);
+                                AccyUtils.ConstructACMPRequest(pkt, 0, 0, 0, cmd);
 
                                 currentDevice.writeData(pkt);
 
@@ -601,12 +601,12 @@ namespace Accessory.Programming.Software
                                     if (e.edit && (e.product == apsInfo.product || e.product == ALL_PRODUCTS))
                                     {
                                         byte[] rdcmd = new byte[3];
-                                        AccyUtils.writeByte(rdcmd, 0, (byte)0x84);
+                                        AccyUtils.writeByte(rdcmd, 0, 0x84);
                                         AccyUtils.writeUInt16(rdcmd, 1, e.index);
 
                                         byte[] pkt = new byte[9 + rdcmd.Length];
 
-                                        AccyUtils.ConstructACMPRequest(pkt, (byte) 0, (byte) 0, (byte) 1, rdcmd);
+                                        AccyUtils.ConstructACMPRequest(pkt, 0, 0, 1, rdcmd);
                                         currentDevice.writeData(pkt);
                                     }
                                 }

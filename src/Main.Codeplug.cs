@@ -768,7 +768,7 @@ namespace Accessory.Programming.Software
                 }
             }
 
-            combo.SelectionChanged += new SelectionChangedEventHandler( comboxBox_SelectedIndexChanged );
+            combo.SelectionChanged += new SelectionChangedEventHandler( comboBox_SelectedIndexChanged );
 
             cpElement.control = combo;
 
@@ -931,7 +931,7 @@ namespace Accessory.Programming.Software
 
     #region Control data handlers
     // ***********************************************************************
-    private void comboxBox_SelectedIndexChanged( object sender, EventArgs e )
+    private void comboBox_SelectedIndexChanged( object sender, EventArgs e )
     {
         try
         {

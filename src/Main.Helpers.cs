@@ -268,10 +268,10 @@ namespace Accessory.Programming.Software
             {
                 CheckBox chk = (CheckBox)sender;
 
-                Element tmp;
-                if (codeplug.cpDict.TryGetValue(chk.Tag.ToString(), out tmp))
+                Element element;
+                if (codeplug.cpDict.TryGetValue(chk.Tag.ToString(), out element))
                 {
-                    tmp.value[0] = (chk.IsChecked == true) ? 1 : 0;
+                    element.value[0] = (chk.IsChecked == true) ? 1 : 0;
                 }
                 else
                 {
@@ -294,10 +294,10 @@ namespace Accessory.Programming.Software
             {
                 HexUpDown hud = (HexUpDown)sender;
 
-                Element tmp;
-                if (codeplug.cpDict.TryGetValue(hud.Tag.ToString(), out tmp))
+                Element element;
+                if (codeplug.cpDict.TryGetValue(hud.Tag.ToString(), out element))
                 {
-                    tmp.value[0] = hud.Value;
+                    element.value[0] = hud.Value;
                 }
                 else
                 {

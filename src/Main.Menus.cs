@@ -70,7 +70,7 @@ namespace Accessory.Programming.Software
                                     kvp.Value.value[0] = hud.Value;
                                 }
                             }
-                            else if (kvp.Value.type == "TextBox" && kvp.Value.edit && configInfo[(int)apsInfo.product].acmpVer != 0)
+                            else if (kvp.Value.type == "TextBox" && kvp.Value.edit && configInfo[apsInfo.product].acmpVer != 0)
                             {
                                 // Text sent on its own is checked before any request goes out, so
                                 // a bad field leaves the device as it was.
@@ -100,10 +100,10 @@ namespace Accessory.Programming.Software
                         // An acmpVer of 0 means the product takes the whole codeplug in one
                         // request. Any other value sends each edited element on its own, with that
                         // version written into the request header.
-                        if (configInfo[(int)apsInfo.product].acmpVer == 0)
+                        if (configInfo[apsInfo.product].acmpVer == 0)
                         {
                             // pack current codeplug data into a byte array, add common ACMP header, and write to device.
-                            byte[] cp = new byte[(((uint)codeplug.cpItemsCount[(int)apsInfo.product]) * 5)];
+                            byte[] cp = new byte[codeplug.cpItemsCount[apsInfo.product] * 5];
                             // The buffer is sized at 5 bytes per codeplug item. Example: 10 items
                             // give a 50-byte codeplug, a 51-byte payload with the 0x85 lead byte,
                             // and a 60-byte request with the 9-byte header.
@@ -125,56 +125,56 @@ namespace Accessory.Programming.Software
                         }
                         else
                         {
-                            byte[] bl = null;
-                            string _s = String.Empty;
+                            byte[] data = null;
+                            string hexText = String.Empty;
                             // Elements are sent one request at a time, in dictionary order. Only
                             // elements flagged edit for the current product or for every product
                             // are sent.
                             foreach (KeyValuePair<string, Element> kvp in codeplug.cpDict)
                             {
-                                Element _t = kvp.Value;
-                                if (_t.edit && (_t.product == apsInfo.product || _t.product == ALL_PRODUCTS))
+                                Element element = kvp.Value;
+                                if (element.edit && (element.product == apsInfo.product || element.product == ALL_PRODUCTS))
                                 {
-                                    System.Diagnostics.Debug.WriteLine(_t.tag);
-                                    if (_t.type == "TextBox")
+                                    System.Diagnostics.Debug.WriteLine(element.tag);
+                                    if (element.type == "TextBox")
                                     {
-                                        System.Windows.Controls.TextBox _tb = (System.Windows.Controls.TextBox)_t.control;
+                                        System.Windows.Controls.TextBox textBox = (System.Windows.Controls.TextBox)element.control;
                                         // Hex text has "0x" prefixes and all whitespace removed
                                         // first. Example: "0x1234 0x5678" becomes "12345678",
                                         // which is 4 bytes.
-                                        _s = _tb.Text.Replace("0x", "");
-                                        _s = System.Text.RegularExpressions.Regex.Replace(_s, @"\s+", "");
+                                        hexText = textBox.Text.Replace("0x", "");
+                                        hexText = System.Text.RegularExpressions.Regex.Replace(hexText, @"\s+", "");
                                         // Non-empty text must be a whole number of 16-bit words,
                                         // which means a multiple of 4 hex digits. Shown fields were
                                         // checked before connecting; on failure the whole write
                                         // stops. Empty text passes this check.
-                                        if ((_s.Length > 0) && ((_s.Length % 4) != 0))
+                                        if ((hexText.Length > 0) && ((hexText.Length % 4) != 0))
                                         {
-                                            CustomMessageBox.Show("Field: " + _t.label + " has invalid data!!!", "Test Commander", MessageBoxButton.OK, MessageBoxImage.Error);
+                                            CustomMessageBox.Show("Field: " + element.label + " has invalid data!!!", "Test Commander", MessageBoxButton.OK, MessageBoxImage.Error);
                                             return;
                                         }
-                                        bl = AccyUtils.HexStringToByteArray(_s);
+                                        data = AccyUtils.HexStringToByteArray(hexText);
                                     }
                                     else
                                     {
                                         // Every non-text element is sent as a 4-byte unsigned
                                         // value taken from the first entry of value.
-                                        bl = new byte[4];
-                                        AccyUtils.writeUInt32(bl, 0, (uint)_t.value[0]);
+                                        data = new byte[4];
+                                        AccyUtils.writeUInt32(data, 0, (uint)element.value[0]);
                                     }
                                     byte[] cp = null;
-                                    if (bl != null)
+                                    if (data != null)
                                     {
                                         // The payload layout is: 0x85 at offset 0, the element
                                         // index as UInt16 at offset 1, the data length as UInt16
                                         // at offset 3, then the data from offset 5. Example: a
                                         // 4-byte value gives a 9-byte payload and an 18-byte
                                         // request.
-                                        cp = new byte[5 + bl.Length];
+                                        cp = new byte[5 + data.Length];
                                         AccyUtils.writeByte(cp, 0, 0x85);
-                                        AccyUtils.writeUInt16(cp, 1, _t.index);
-                                        AccyUtils.writeUInt16(cp, 3, (ushort)bl.Length);
-                                        AccyUtils.copyByteArr(cp, 5, bl, 0, bl.Length);
+                                        AccyUtils.writeUInt16(cp, 1, element.index);
+                                        AccyUtils.writeUInt16(cp, 3, (ushort)data.Length);
+                                        AccyUtils.copyByteArr(cp, 5, data, 0, data.Length);
                                     }
                                     else
                                     {
@@ -182,11 +182,11 @@ namespace Accessory.Programming.Software
                                         // zero length.
                                         cp = new byte[5];
                                         AccyUtils.writeByte(cp, 0, 0x85);
-                                        AccyUtils.writeUInt16(cp, 1, _t.index);
+                                        AccyUtils.writeUInt16(cp, 1, element.index);
                                         AccyUtils.writeUInt16(cp, 3, 0);
                                     }
                                     byte[] acmpReq = new byte[9 + cp.Length];
-                                    AccyUtils.ConstructACMPRequest(acmpReq, 0x00, 0x00, configInfo[(int)apsInfo.product].acmpVer, cp);
+                                    AccyUtils.ConstructACMPRequest(acmpReq, 0x00, 0x00, configInfo[apsInfo.product].acmpVer, cp);
 
                                     // Reset before each element; the write stops at the first
                                     // element that is not acknowledged, so every element decides
@@ -880,9 +880,9 @@ namespace Accessory.Programming.Software
 
                     if (devicetype == AccyUtils.Win32.DBT_DEVTYP_DEVICEINTERFACE)
                     {
-                        AccyUtils.Win32.DEVICE_BROADCAST_DEVICEINTERFACE2 humint = (AccyUtils.Win32.DEVICE_BROADCAST_DEVICEINTERFACE2)System.Runtime.InteropServices.Marshal.PtrToStructure(LParam, typeof(AccyUtils.Win32.DEVICE_BROADCAST_DEVICEINTERFACE2));
+                        AccyUtils.Win32.DEVICE_BROADCAST_DEVICEINTERFACE2 devBroadcastDevInterface = (AccyUtils.Win32.DEVICE_BROADCAST_DEVICEINTERFACE2)System.Runtime.InteropServices.Marshal.PtrToStructure(LParam, typeof(AccyUtils.Win32.DEVICE_BROADCAST_DEVICEINTERFACE2));
 
-                        name = new string(humint.dbcc_name).ToUpper();
+                        name = new string(devBroadcastDevInterface.dbcc_name).ToUpper();
 
                         // The interface path is split on '#'. Element 1 holds the VID/PID part and
                         // element 2 the instance part; a path with fewer parts throws and ends up

@@ -711,7 +711,7 @@ namespace Accessory.Programming.Software
                             // A package that fails to load is reported and skipped, so the other
                             // packages still load.
                             Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
-                            CustomMessageBox.Show(string.Format("Error {0}: {1}", 1015, ex.Message), "APS",
+                            CustomMessageBox.Show(string.Format("Error {0}: {1}", AppConstants.INTERNAL_ERROR_ID, ex.Message), "APS",
                                 MessageBoxButton.OK, MessageBoxImage.Hand);
                         }
                         finally
@@ -729,7 +729,7 @@ namespace Accessory.Programming.Software
             catch (Exception ex)
             {
                 Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
-                CustomMessageBox.Show(string.Format("Error {0}: {1}", 1015, ex.Message), "APS",
+                CustomMessageBox.Show(string.Format("Error {0}: {1}", AppConstants.INTERNAL_ERROR_ID, ex.Message), "APS",
                     MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
@@ -754,7 +754,7 @@ namespace Accessory.Programming.Software
             catch (Exception ex)
             {
                 Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
-                CustomMessageBox.Show(string.Format("Error {0}: {1}", 1015, ex.Message), "APS",
+                CustomMessageBox.Show(string.Format("Error {0}: {1}", AppConstants.INTERNAL_ERROR_ID, ex.Message), "APS",
                     MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 

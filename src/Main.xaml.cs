@@ -25,9 +25,7 @@ namespace Accessory.Programming.Software
             try
             {
                 sideExpander.Header = "Hide Navigation Panel";
-                // The converter is not used. The navigation column is set to a quarter star width
-                // when the panel opens.
-                GridLengthConverter gridLengthConverter = new System.Windows.GridLengthConverter();
+                // The navigation column is set to a quarter star width when the panel opens.
                 mainGrd.ColumnDefinitions[0].Width = new System.Windows.GridLength(0.25, GridUnitType.Star);
             }
             catch (Exception ex)
@@ -208,8 +206,6 @@ namespace Accessory.Programming.Software
 
         private void updateTreeView_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            GroupNode productNode = null;
-
             try
             {
                 UpdateStatusBar("SEARCHING FOR DEVICES", Brushes.Green);
@@ -236,21 +232,21 @@ namespace Accessory.Programming.Software
 
                              foreach (RootNode r in ic)
                              {
-                                 root = (RootNode)r;
+                                 root = r;
                                  ObservableCollection<TypeNode> rootIC = root.Types;
                                  foreach (TypeNode t in rootIC)
                                  {
-                                     tn = (TypeNode)t;
+                                     tn = t;
                                      ObservableCollection<GroupNode> tnIC = tn.Groups;
                                      foreach (GroupNode g in tnIC)
                                      {
-                                         gn = (GroupNode)g;
+                                         gn = g;
                                          ObservableCollection<DeviceNode> gnIC = gn.Devices;
                                          // A copy is walked, because stale devices are removed from
                                          // the group below.
                                          foreach (DeviceNode d in new List<DeviceNode>(gnIC))
                                          {
-                                             dn = (DeviceNode)d;
+                                             dn = d;
 
                                              if (tn.Text == AppConstants.COM_USB)
                                              {
@@ -347,21 +343,21 @@ namespace Accessory.Programming.Software
                                                          continue;
                                                      }
 
-                                                     NodeType usbNode = null;
+                                                     NodeType nodeType = null;
 
                                                      if (da.RS232Info.Type == AppConstants.COM_USB)
                                                      {
-                                                         usbNode = NodeType.USB;
+                                                         nodeType = NodeType.USB;
                                                      }
                                                      else if (da.RS232Info.Type == AppConstants.COM_BLUETOOTH)
                                                      {
-                                                         usbNode = NodeType.BLUETOOTH;
+                                                         nodeType = NodeType.BLUETOOTH;
                                                      }
 
-                                                     DeviceNode dn2 = new DeviceNode(trvText, usbNode, product, portName, da.RS232Info.BluetoothInfo);
+                                                     DeviceNode newDevice = new DeviceNode(trvText, nodeType, product, portName, da.RS232Info.BluetoothInfo);
 
-                                                     dn2.Parent = gn;
-                                                     gn.Devices.Add(dn2);
+                                                     newDevice.Parent = gn;
+                                                     gn.Devices.Add(newDevice);
                                                      gn.IsVisible = true;
                                                      gn.IsExpanded = true;
                                                  }
@@ -386,11 +382,11 @@ namespace Accessory.Programming.Software
                                                  RootNode anyRoot = parentNode.Parent as RootNode;
                                                  anyRoot.IsVisible = true;
 
-                                                 GroupNode productNode2 = deviceNode.Parent as GroupNode;
-                                                 if (productNode2 != null)
+                                                 GroupNode productNode = deviceNode.Parent as GroupNode;
+                                                 if (productNode != null)
                                                  {
-                                                     productNode2.IsVisible = true;
-                                                     productNode2.IsExpanded = true;
+                                                     productNode.IsVisible = true;
+                                                     productNode.IsExpanded = true;
                                                  }
                                              }
                                          }
@@ -401,11 +397,11 @@ namespace Accessory.Programming.Software
                              //hide any USB/Bluetooth product nodes with no children
                              foreach (RootNode r in ic)
                              {
-                                 root = (RootNode)r;
+                                 root = r;
                                  ObservableCollection<TypeNode> rootIC = root.Types;
                                  foreach (TypeNode typ in rootIC)
                                  {
-                                     tn = (TypeNode)typ;
+                                     tn = typ;
                                      ObservableCollection<GroupNode> tnIC2 = tn.Groups;
 
                                      // Product groups are hidden, not removed, when their Devices
@@ -414,7 +410,7 @@ namespace Accessory.Programming.Software
                                      // (BtAddress set) hold no DeviceNode and stay shown.
                                      for (int i = tnIC2.Count - 1; i >= 0; i--)
                                      {
-                                         gn = (GroupNode)tnIC2[i];
+                                         gn = tnIC2[i];
 
                                          if (gn.Devices.Count == 0 && gn.BtAddress == null)
                                          {
@@ -536,7 +532,7 @@ namespace Accessory.Programming.Software
                         statusBarTimerStop = true;
                         this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                         {
-                            apsUtils.CustomMessageBox.Show((Window)(MainHandler.WPFHandler), "This feature is not supported for this device.", "APS", MessageBoxButton.OK, MessageBoxImage.Information);
+                            apsUtils.CustomMessageBox.Show(MainHandler.WPFHandler, "This feature is not supported for this device.", "APS", MessageBoxButton.OK, MessageBoxImage.Information);
                         }));
                         // These calls also run again in the finally block. The second start of
                         // each busy worker throws, and UpdateTreeView and EnableControls swallow
@@ -568,7 +564,7 @@ namespace Accessory.Programming.Software
                     {
                         this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                         {
-                            apsUtils.CustomMessageBox.Show((Window)(MainHandler.WPFHandler), "Unable to connect to device.  Please reconnect USB cable and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                            apsUtils.CustomMessageBox.Show(MainHandler.WPFHandler, "Unable to connect to device.  Please reconnect USB cable and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                         }));
                     }
 
@@ -633,7 +629,7 @@ namespace Accessory.Programming.Software
                             statusBarTimerStop = true;
                             this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                             {
-                                apsUtils.CustomMessageBox.Show((Window)(MainHandler.WPFHandler), "No information available for this device", "APS", MessageBoxButton.OK, MessageBoxImage.Information);
+                                apsUtils.CustomMessageBox.Show(MainHandler.WPFHandler, "No information available for this device", "APS", MessageBoxButton.OK, MessageBoxImage.Information);
                             }));
 
                             // The handler is detached before the port closes, matching the normal
@@ -655,7 +651,7 @@ namespace Accessory.Programming.Software
                         // empty hex string, no build suffix is added.
                         if (configInfo[dn.Product.ProductID].multipleVersions)
                         {
-                            string tmp = String.Empty;
+                            string checksum = String.Empty;
                             deviceInfo = null;
                             AccyUtils.GetDeviceFWChecksum(Main.currentDevice, configInfo[dn.Product.ProductID].csCommand);
 
@@ -669,13 +665,13 @@ namespace Accessory.Programming.Software
 
                             if (deviceInfo != null)
                             {
-                                tmp = AccyUtils.ByteArrayToHexString(deviceInfo);
+                                checksum = AccyUtils.ByteArrayToHexString(deviceInfo);
 
-                                if (tmp != String.Empty)
+                                if (checksum != String.Empty)
                                 {
                                     // For example, version "A1" with checksum hex "3F2C" becomes
                                     // "A1 (Build: 3F2C)".
-                                    version += " (Build: " + tmp + ")";
+                                    version += " (Build: " + checksum + ")";
                                 }
                             }
                         }
@@ -714,7 +710,7 @@ namespace Accessory.Programming.Software
                             {
                                 this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                                 {
-                                    apsUtils.CustomMessageBox.Show((Window)(MainHandler.WPFHandler), "Unable to retrieve language information.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                                    apsUtils.CustomMessageBox.Show(MainHandler.WPFHandler, "Unable to retrieve language information.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                                 }));
                             }
                             else
@@ -772,7 +768,7 @@ namespace Accessory.Programming.Software
                         statusBarTimerStop = true;
                         this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                         {
-                            apsUtils.CustomMessageBox.Show((Window)(MainHandler.WPFHandler), "Unable to connect to device.  Please reconnect USB cable and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                            apsUtils.CustomMessageBox.Show(MainHandler.WPFHandler, "Unable to connect to device.  Please reconnect USB cable and try again.", "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                         }));
                     }
                 }
@@ -798,13 +794,13 @@ namespace Accessory.Programming.Software
         #endregion
 
         #region METHODS
-        private GroupNode GetProductNode(TypeNode usbNode, int productID)
+        private GroupNode GetProductNode(TypeNode typeNode, int productID)
         {
             try
             {
                 // Groups are matched by product ID within one type node. Null means no such group,
                 // or that an error was reported.
-                foreach (GroupNode child in usbNode.Groups)
+                foreach (GroupNode child in typeNode.Groups)
                 {
                     if (child.ProductID == productID)
                     {
@@ -834,7 +830,7 @@ namespace Accessory.Programming.Software
                 // that busy case is silenced; other errors are shown as error 1015.
                 if (!ex.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
                 {
-                    apsUtils.CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    apsUtils.CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -855,7 +851,7 @@ namespace Accessory.Programming.Software
                 Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
                 if (!ex.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
                 {
-                    apsUtils.CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    apsUtils.CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -871,7 +867,7 @@ namespace Accessory.Programming.Software
                 Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
                 if (!ex.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
                 {
-                    apsUtils.CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    apsUtils.CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -887,7 +883,7 @@ namespace Accessory.Programming.Software
                 Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
                 if (!ex.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
                 {
-                    apsUtils.CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    apsUtils.CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -903,7 +899,7 @@ namespace Accessory.Programming.Software
                 Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
                 if (!ex.Message.Contains("This BackgroundWorker is currently busy and cannot run multiple tasks concurrently"))
                 {
-                    apsUtils.CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                    apsUtils.CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -1004,7 +1000,7 @@ namespace Accessory.Programming.Software
             catch (Exception ex)
             {
                 Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
-                apsUtils.CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                apsUtils.CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         
@@ -1020,7 +1016,7 @@ namespace Accessory.Programming.Software
             catch (Exception ex)
             {
                 Debug.WriteLine(ex.Message + Environment.NewLine + Environment.NewLine + "Stack Trace:" + Environment.NewLine + ex.StackTrace);
-                apsUtils.CustomMessageBox.Show("Error " + 1015 + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
+                apsUtils.CustomMessageBox.Show("Error " + AppConstants.INTERNAL_ERROR_ID + ": " + ex.Message, "APS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         #endregion
