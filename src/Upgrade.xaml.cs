@@ -215,7 +215,7 @@ namespace Accessory.Programming.Software
         /// <param name="rxBuffer">The buffer containing the response packet data.</param>
         private void ProcessUSBData(byte[] rxBuffer)
         {
-            byte rxMsgType = 0, rxMsgSubType = 0, dataMute = 0;
+            byte rxMsgType = 0, rxMsgSubType = 0, rxByte = 0;
             ushort rxSrcId = 0, rxDataLen = 0, Chksum = 0xFFFF, rxChksum = 0;
             int pos = 0, bufferLen;
             UInt16 Opco = 0;
@@ -224,7 +224,7 @@ namespace Accessory.Programming.Software
             {
                 rxMsgType = 0;
                 rxMsgSubType = 0;
-                dataMute = 0;
+                rxByte = 0;
                 rxSrcId = 0;
                 rxDataLen = 0;
                 Chksum = 0xFFFF;
@@ -237,7 +237,7 @@ namespace Accessory.Programming.Software
                     // A frame is only parsed when the next byte is 0xF8 or 0xFB. Any other byte is
                     // dropped one at a time in the else branch, so the parser resynchronises on
                     // the next candidate start byte instead of giving up on the whole buffer.
-                    if ((AccyUtils.buffer_peek_u8(rxBuffer, ref pos, ref bufferLen, ref dataMute) == 0) && ((dataMute == 0xF8) || (dataMute == 0xFB)))
+                    if ((AccyUtils.buffer_peek_u8(rxBuffer, ref pos, ref bufferLen, ref rxByte) == 0) && ((rxByte == 0xF8) || (rxByte == 0xFB)))
                     {
                         // A frame whose bytes have not all arrived yet is kept for the next event:
                         // the 8-byte header (data length at 6-7), the data and the 2-byte checksum.
@@ -284,8 +284,8 @@ namespace Accessory.Programming.Software
                             //now pass the data to the checksum function
                             for (int i = 0; i < rxDataLen; i++)
                             {
-                                AccyUtils.buffer_read_u8(rxBuffer, ref pos, ref bufferLen, ref dataMute);
-                                AccyUtils.writeByte(bChksum, i+8, dataMute);
+                                AccyUtils.buffer_read_u8(rxBuffer, ref pos, ref bufferLen, ref rxByte);
+                                AccyUtils.writeByte(bChksum, i+8, rxByte);
                             }
 
                             //Now read the last 2 bytes to get the checksum sent by the package
@@ -389,7 +389,7 @@ namespace Accessory.Programming.Software
                     else
                     {
                         //clear the errored byte from the buffer
-                        AccyUtils.buffer_read_u8(rxBuffer, ref pos, ref bufferLen, ref dataMute);
+                        AccyUtils.buffer_read_u8(rxBuffer, ref pos, ref bufferLen, ref rxByte);
                         continue;
                     }
 
@@ -812,9 +812,9 @@ namespace Accessory.Programming.Software
             {
                 // The tool's presence is verified by file path under the registry "Path" value,
                 // because the key can exist after the files are gone.
-                string keyPath2 = (string)key.GetValue("Path") + "\\bin\\batchisp.exe";
+                string batchispPath = (string)key.GetValue("Path") + "\\bin\\batchisp.exe";
                 key.Close();
-                if (!File.Exists(keyPath2))
+                if (!File.Exists(batchispPath))
                 {
                     this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                     {
@@ -835,28 +835,28 @@ namespace Accessory.Programming.Software
 
                 // Later relative file operations resolve against the install directory.
                 Environment.CurrentDirectory = AppConstants.DEFAULT_INSTALL_DIR;
-                PackageInfo selectedUPTPK = null;
+                PackageInfo selectedPackage = null;
                 // The combo box lists upakName values, so the selection is matched back to its
                 // package by name. The first package with that name wins.
                 foreach (PackageInfo upPak in productNode.UpakList)
                 {
                     if (fwVersion == upPak.upakName)
                     {
-                        selectedUPTPK = upPak;
+                        selectedPackage = upPak;
                         break;
                     }
                 }
 
                 // Every Atmel image in the package must exist and match its MD5 before any device
                 // is touched, because the device that needs a given image is only known later.
-                if (Main.configInfo[productNode.ProductID].atmel && (selectedUPTPK.atmelInfo.Length > 0))
+                if (Main.configInfo[productNode.ProductID].atmel && (selectedPackage.atmelInfo.Length > 0))
                 {
                     int count = 0;
-                    for (; count < selectedUPTPK.atmelInfo.Length; count++)
+                    for (; count < selectedPackage.atmelInfo.Length; count++)
                     {
-                        string upgradeFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.atmelInfo[count].atmelFWName;
+                        string upgradeFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedPackage.atmelInfo[count].atmelFWName;
 
-                        if (!File.Exists(upgradeFile) || Main.RetrieveMD5HashFromFile(upgradeFile) != selectedUPTPK.atmelInfo[count].atmelFileChecksum)
+                        if (!File.Exists(upgradeFile) || Main.RetrieveMD5HashFromFile(upgradeFile) != selectedPackage.atmelInfo[count].atmelFileChecksum)
                         {
                             this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                             {
@@ -882,9 +882,9 @@ namespace Accessory.Programming.Software
                 {
                     int count = 0;
                     //Atmel must have an output file and MS firmware must exist
-                    for (; count < selectedUPTPK.atmelInfo.Length; count++)
+                    for (; count < selectedPackage.atmelInfo.Length; count++)
                     {
-                        string upgradeFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.atmelInfo[count].atmelFWName;
+                        string upgradeFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedPackage.atmelInfo[count].atmelFWName;
                         if (!AccyUtils.HexFileIsValid(upgradeFile))
                         {
                             this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
@@ -905,10 +905,10 @@ namespace Accessory.Programming.Software
                     }
                 }
 
-                if (Main.configInfo[productNode.ProductID].csr && (selectedUPTPK.csrFWName != null))
+                if (Main.configInfo[productNode.ProductID].csr && (selectedPackage.csrFWName != null))
                 {
-                    string upgradeFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.csrFWName;
-                    if ((!File.Exists(upgradeFile)) || (Main.RetrieveMD5HashFromFile(upgradeFile) != selectedUPTPK.csrChecksum))
+                    string upgradeFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedPackage.csrFWName;
+                    if ((!File.Exists(upgradeFile)) || (Main.RetrieveMD5HashFromFile(upgradeFile) != selectedPackage.csrChecksum))
                     {
                         this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                         {
@@ -927,10 +927,10 @@ namespace Accessory.Programming.Software
                     }
                 }
 
-                if (Main.configInfo[productNode.ProductID].dsp && (selectedUPTPK.dspFWName != null))
+                if (Main.configInfo[productNode.ProductID].dsp && (selectedPackage.dspFWName != null))
                 {
-                    string upgradeFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.dspFWName;
-                    if ((!File.Exists(upgradeFile)) || (Main.RetrieveMD5HashFromFile(upgradeFile) != selectedUPTPK.dspChecksum))
+                    string upgradeFile = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedPackage.dspFWName;
+                    if ((!File.Exists(upgradeFile)) || (Main.RetrieveMD5HashFromFile(upgradeFile) != selectedPackage.dspChecksum))
                     {
                         this.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() =>
                         {
@@ -970,7 +970,7 @@ namespace Accessory.Programming.Software
                 upgradeDevice = null;
                 string upgradeFileName = string.Empty;
                 int timeKeeper = 0;
-                int count2 = 0;
+                int attempts = 0;
                 FileStream fis = null;
                 FileInfo logFileInfo = new FileInfo(AppConstants.DEFAULT_INSTALL_DIR + "\\testlog.txt");
                 // CreateText truncates any existing log, so the log only holds the latest run.
@@ -1090,15 +1090,15 @@ namespace Accessory.Programming.Software
                                                 continue;
                                             }
                                            
-                                            for (int cs = 0; cs < selectedUPTPK.atmelInfo.Length; cs++)
+                                            for (int cs = 0; cs < selectedPackage.atmelInfo.Length; cs++)
                                             {
                                                 // A package image is chosen when the hex string of
                                                 // the device's reported checksum is contained in
                                                 // that image's atmelFWChecksum entry. The first
                                                 // match wins, and no match fails with 1016.
-                                                if (selectedUPTPK.atmelInfo[cs].atmelFWChecksum.Contains(AccyUtils.ByteArrayToHexString(deviceInfo)))
+                                                if (selectedPackage.atmelInfo[cs].atmelFWChecksum.Contains(AccyUtils.ByteArrayToHexString(deviceInfo)))
                                                 {
-                                                    upgradeFileName = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.atmelInfo[cs].atmelFWName;
+                                                    upgradeFileName = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedPackage.atmelInfo[cs].atmelFWName;
                                                     break;
                                                 }
                                             }
@@ -1126,7 +1126,7 @@ namespace Accessory.Programming.Software
                                             // Without multiple versions the first image is used.
                                             // The package check above only verified images when
                                             // atmelInfo is not empty.
-                                            upgradeFileName = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.atmelInfo[0].atmelFWName;
+                                            upgradeFileName = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedPackage.atmelInfo[0].atmelFWName;
                                         }
 
                                         //use this to upgrade the firmware if we are using Atmel FLIP
@@ -1165,8 +1165,8 @@ namespace Accessory.Programming.Software
                                             device.TimeElapsed = totalTimeElapsed;
 
                                             //launch driver configured to perform upgrade
-                                            count2 = 0;
-                                            while (count2 < 5)
+                                            attempts = 0;
+                                            while (attempts < 5)
                                             {
                                                 // Flashing is retried up to 5 times. The memory size
                                                 // comes from the device's own product entry, and the
@@ -1271,8 +1271,8 @@ namespace Accessory.Programming.Software
                                                     totalTimeElapsed = 20000;
                                                     device.TimeElapsed = totalTimeElapsed;
 
-                                                    count2++;
-                                                    w.WriteLine("Atmel upgrade failed. Retry #" + count2.ToString() + ": " + DateTime.Now.ToString("hh:mm:ss_MMddyyyy") + Environment.NewLine);
+                                                    attempts++;
+                                                    w.WriteLine("Atmel upgrade failed. Retry #" + attempts.ToString() + ": " + DateTime.Now.ToString("hh:mm:ss_MMddyyyy") + Environment.NewLine);
                                                     w.Flush();
                                                 }
                                                 else
@@ -1281,10 +1281,10 @@ namespace Accessory.Programming.Software
                                                 }
                                             }
 
-                                            // count2 reaches 5 only through retries, and not being
+                                            // attempts reaches 5 only through retries, and not being
                                             // upgraded covers every other exit. Either way the
                                             // device is failed with 1013.
-                                            if (count2 == 5 || (!device.IsDeviceUpgraded))
+                                            if (attempts == 5 || (!device.IsDeviceUpgraded))
                                             {
                                                 //This is just in case the Atmel Driver exe stays hanging
                                                 //we don't want this error to hang around for any longer or interfere with the upgrade process
@@ -1306,7 +1306,7 @@ namespace Accessory.Programming.Software
                                         }
                                         else //otherwise we can upgrade with our own firmware upgrader
                                         {
-                                            count2 = 0;
+                                            attempts = 0;
                                             // sendReset marks a protocol failure in this attempt.
                                             // It is also what reports the device as failed after
                                             // the loop.
@@ -1315,7 +1315,7 @@ namespace Accessory.Programming.Software
                                             int timeout = 0;
                                             bool reset = false;
 
-                                            while (count2 < 5)
+                                            while (attempts < 5)
                                             {
                                                 sendReset = false;
                                                 transferComplete = false;
@@ -1337,11 +1337,11 @@ namespace Accessory.Programming.Software
                                                 {
                                                     sendReset = true;
 
-                                                    count2++;
+                                                    attempts++;
                                                     // Up to 5 attempts in total. Between attempts the
                                                     // port is reopened through ResetConnection, and a
                                                     // failed reopen ends the retries immediately.
-                                                    if (count2 < 5)
+                                                    if (attempts < 5)
                                                     {
                                                         reset = ResetConnection(device.PortName);
                                                         if (!reset)
@@ -1399,8 +1399,8 @@ namespace Accessory.Programming.Software
                                                 {
                                                     sendReset = true;
 
-                                                    count2++;
-                                                    if (count2 < 5)
+                                                    attempts++;
+                                                    if (attempts < 5)
                                                     {
                                                         reset = ResetConnection(device.PortName);
                                                         if (!reset)
@@ -1541,8 +1541,8 @@ namespace Accessory.Programming.Software
 
                                                 if (sendReset)
                                                 {
-                                                    count2++;
-                                                    if (count2 < 5)
+                                                    attempts++;
+                                                    if (attempts < 5)
                                                     {
                                                         reset = ResetConnection(device.PortName);
                                                         if (!reset)
@@ -1584,8 +1584,8 @@ namespace Accessory.Programming.Software
                                                 {
                                                     sendReset = true;
 
-                                                    count2++;
-                                                    if (count2 < 5)
+                                                    attempts++;
+                                                    if (attempts < 5)
                                                     {
                                                         reset = ResetConnection(device.PortName);
                                                         if (!reset)
@@ -1694,7 +1694,7 @@ namespace Accessory.Programming.Software
                                     if (portConnected)
                                     {
                                         upgradeDevice.dataReceivedEvent += new System.IO.Ports.SerialDataReceivedEventHandler(ReadUSBData);
-                                        upgradeFileName = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.dspFWName;
+                                        upgradeFileName = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedPackage.dspFWName;
 
                                         if (upgradeFileName == string.Empty)
                                         {
@@ -1800,12 +1800,12 @@ namespace Accessory.Programming.Software
                                         curLen = 0;
                                         Checksum = 0;
                                         byte perc = 0;
-                                        Stopwatch x = new Stopwatch();
+                                        Stopwatch stopwatch = new Stopwatch();
                                         bool err = false;
 
                                         while ((len = (ushort)fis.Read(fileBuffer, 0, fileBuffer.Length)) != 0)
                                         {
-                                            x.Start();
+                                            stopwatch.Start();
 
                                             byte[] temp = new byte[len];
                                             Array.Copy(fileBuffer, 0, temp, 0, len);
@@ -2029,13 +2029,13 @@ namespace Accessory.Programming.Software
                                         w.WriteLine("Device Connected: " + DateTime.Now.ToString("hh:mm:ss_MMddyyyy") + Environment.NewLine);
                                         w.Flush();
                                         upgradeDevice.dataReceivedEvent += new System.IO.Ports.SerialDataReceivedEventHandler(ReadUSBData);
-                                        count2 = 0;
+                                        attempts = 0;
                                         deviceInfo = null;
                                         // EnterCSRMode is sent up to 5 times, 2 s apart, until a
                                         // response sets deviceInfo. Whether or not one arrives,
                                         // the port is then closed and CSR mode is checked through
                                         // the USB device.
-                                        while (count2 < 5)
+                                        while (attempts < 5)
                                         {
                                             AccyUtils.EnterCSRMode(upgradeDevice);
                                             System.Threading.Thread.Sleep(2000);
@@ -2045,7 +2045,7 @@ namespace Accessory.Programming.Software
                                                 break;
                                             }
 
-                                            count2++;
+                                            attempts++;
                                         }
 
                                         //remove event handler so serial port object can be reused
@@ -2081,15 +2081,15 @@ namespace Accessory.Programming.Software
                                             continue;
                                         }
 
-                                        count2 = 0;
-                                        upgradeFileName = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedUPTPK.csrFWName;
+                                        attempts = 0;
+                                        upgradeFileName = AppConstants.DEFAULT_UPGRADE_DIR + "\\" + fwVersion + "\\" + selectedPackage.csrFWName;
                                         // The handlers are attached once for the CSR phase and kept,
                                         // so the same instances are removed after it.
                                         ElapsedEventHandler csrDriverHandler = (object sender, ElapsedEventArgs args) => csrDriverTimer_Elapsed(sender);
                                         ElapsedEventHandler csrManualResetHandler = (object sender, ElapsedEventArgs args) => csrManualResetTimer_Elapsed(sender, device);
                                         csrDriverTimer.Elapsed += csrDriverHandler;
                                         csrManualResetTimer.Elapsed += csrManualResetHandler;
-                                        while (count2 < 5)
+                                        while (attempts < 5)
                                         {
                                             // The wizard is watched while UpgradeCSR blocks, so a
                                             // "no module" message or a manual-reset prompt can end
@@ -2148,8 +2148,8 @@ namespace Accessory.Programming.Software
                                                 totalTimeElapsed += 20000ul + (ulong)Main.configInfo[productNode.ProductID].atmelUpgradeTime + 40000ul + 20000ul;
                                                 device.TimeElapsed = totalTimeElapsed;
 
-                                                count2++;
-                                                w.WriteLine("CSR upgrade failed. Retry #" + count2.ToString() + ": " + DateTime.Now.ToString("hh:mm:ss_MMddyyyy") + Environment.NewLine);
+                                                attempts++;
+                                                w.WriteLine("CSR upgrade failed. Retry #" + attempts.ToString() + ": " + DateTime.Now.ToString("hh:mm:ss_MMddyyyy") + Environment.NewLine);
                                                 w.Flush();
                                             }
                                             else
@@ -2175,7 +2175,7 @@ namespace Accessory.Programming.Software
                                             csrManualResetTimer.Stop();
                                         }
                                         csrManualResetTimer.Elapsed -= csrManualResetHandler;
-                                        if ((count2 == 5) || (!device.IsDeviceUpgraded))
+                                        if ((attempts == 5) || (!device.IsDeviceUpgraded))
                                         {
                                             // never got back to CDC mode or went through all upgrade attempts
                                             //This is just in case the "DFU Wizard" exe stays hanging
@@ -2246,7 +2246,7 @@ namespace Accessory.Programming.Software
                             }
                             upgradeTimer.Stop();
                             device.ImagePath = "Images\\Error.png";
-                            device.ErrorNumber = 1015;
+                            device.ErrorNumber = AppConstants.INTERNAL_ERROR_ID;
                             device.StatusMessage = "Error #" + device.ErrorNumber.ToString() + Environment.NewLine + "The device failed to upgrade!!!\nPlease disconnect and reconnect the USB cable for this device and try again.";
                             continue;
                         }
