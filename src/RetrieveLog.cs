@@ -438,7 +438,7 @@ namespace Accessory.Programming.Software
             byte rxByte = 0;
             byte cmdType = 0;
             byte cmdID = 0;
-            ushort length = 0;
+            ushort startSequence = 0;
             ushort packetLength = 0;
             ushort crcValue = 0xFFFF;
             ushort rxCRC = 0;
@@ -470,9 +470,9 @@ namespace Accessory.Programming.Software
                         // The two leading bytes are read as one 16-bit value, and only the value
                         // 0xF800 is treated as a frame. Other values fall through with those two
                         // bytes already consumed, and scanning continues after them.
-                        AccyUtils.buffer_read_u16(rxBuffer, ref buffer_offset, ref buffer_length, ref length);
+                        AccyUtils.buffer_read_u16(rxBuffer, ref buffer_offset, ref buffer_length, ref startSequence);
 
-                        switch (length)
+                        switch (startSequence)
                         {
                             case 0xF800:
                                 {
@@ -486,7 +486,7 @@ namespace Accessory.Programming.Software
                                     // with the CRC at offsets 12 and 13.
                                     byte[] packet = new byte[10 + packetLength];
 
-                                    AccyUtils.writeUInt16(packet, 0, length);
+                                    AccyUtils.writeUInt16(packet, 0, startSequence);
                                     AccyUtils.writeByte(packet, 2, cmdType);
                                     AccyUtils.writeByte(packet, 3, cmdID);
                                     AccyUtils.writeUInt16(packet, 4, rxCRC);
