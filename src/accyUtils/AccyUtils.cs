@@ -19,7 +19,7 @@ namespace accyUtils
     /// USB device lists, the external upgrade tools).
     /// </summary>
     /// <remarks>
-    /// ACMP request on the wire: F8 00 | a | b | ver | payload length (u16 BE) | payload | CRC (u16 BE).
+    /// ACMP request on the wire: F8 00 | msgType | msgSubType | ver | payload length (u16 BE) | payload | CRC (u16 BE).
     /// The CRC is CalculateCRC seeded 0xFFFF over the header rebuilt the way the reply parsers rebuild
     /// theirs (the u16 fields written little-endian by writeUInt16), then the payload.
     /// </remarks>
@@ -291,17 +291,17 @@ namespace accyUtils
 
         /// <summary>
         /// Puts the ACMP frame around payload into pkt (pkt.Length is 9 + payload.Length):
-        /// F8 00 | a | b | ver | payload length (BE) | payload | CRC (BE).
+        /// F8 00 | msgType | msgSubType | ver | payload length (BE) | payload | CRC (BE).
         /// </summary>
-        public static void ConstructACMPRequest(byte[] pkt, byte a, byte b, byte ver, byte[] payload)
+        public static void ConstructACMPRequest(byte[] pkt, byte msgType, byte msgSubType, byte ver, byte[] payload)
         {
             ushort len = (ushort)payload.Length;
 
             // The header as the reply parsers rebuild it for the CRC.
             byte[] crcData = new byte[ACMP_HEADER_LENGTH + len];
             writeUInt16(crcData, 0, ACMP_START_SEQUENCE);
-            writeByte(crcData, 2, a);
-            writeByte(crcData, 3, b);
+            writeByte(crcData, 2, msgType);
+            writeByte(crcData, 3, msgSubType);
             writeByte(crcData, 4, ver);
             writeUInt16(crcData, 5, len);
             copyByteArr(crcData, ACMP_HEADER_LENGTH, payload, 0, len);
@@ -309,8 +309,8 @@ namespace accyUtils
 
             pkt[0] = ACMP_START;
             pkt[1] = 0x00;
-            pkt[2] = a;
-            pkt[3] = b;
+            pkt[2] = msgType;
+            pkt[3] = msgSubType;
             pkt[4] = ver;
             pkt[5] = (byte)(len >> 8);
             pkt[6] = (byte)len;

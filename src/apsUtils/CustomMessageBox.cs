@@ -23,7 +23,7 @@ namespace apsUtils
 
             if (!owner.Dispatcher.CheckAccess())
             {
-                return (MessageBoxResult)owner.Dispatcher.Invoke(new Func<MessageBoxResult>(() => MessageBox.Show(owner, text, caption, button, icon)));
+                return owner.Dispatcher.Invoke(new Func<MessageBoxResult>(() => MessageBox.Show(owner, text, caption, button, icon)));
             }
 
             return MessageBox.Show(owner, text, caption, button, icon);

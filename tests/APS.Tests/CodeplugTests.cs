@@ -75,13 +75,13 @@ namespace APS.Tests
         {
             reset();
             // As writeMain builds it: [0x85][index u16][len u16][u32 value]
-            byte[] bl = new byte[4];
-            AccyUtils.writeUInt32(bl, 0, 0xDEADBEEF);
-            byte[] req = new byte[5 + bl.Length];
+            byte[] data = new byte[4];
+            AccyUtils.writeUInt32(data, 0, 0xDEADBEEF);
+            byte[] req = new byte[5 + data.Length];
             AccyUtils.writeByte(req, 0, 0x85);
             AccyUtils.writeUInt16(req, 1, codeplug.cpDict["MASK_0"].index);
-            AccyUtils.writeUInt16(req, 3, (ushort)bl.Length);
-            AccyUtils.copyByteArr(req, 5, bl, 0, bl.Length);
+            AccyUtils.writeUInt16(req, 3, (ushort)data.Length);
+            AccyUtils.copyByteArr(req, 5, data, 0, data.Length);
 
             byte[] reply = new byte[req.Length - 1];
             Array.Copy(req, 1, reply, 0, reply.Length);
