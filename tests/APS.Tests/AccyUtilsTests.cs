@@ -20,13 +20,13 @@ namespace APS.Tests
         public void Request_FramesItsPayload_WithTheCrcOfItsOwnHeaderAndPayload()
         {
             // The opening DSP transfer request of Upgrade.upgradeProcess.
-            byte a = 0x04, b = 0x00, ver = 0x00;
+            byte msgType = 0x04, msgSubType = 0x00, ver = 0x00;
             byte[] payload = { 0xFD, 0x03, 0x00, 0x00, 0x00, 0x00, 0x00, 0x10 };
             byte[] pkt = new byte[9 + payload.Length];
-            AccyUtils.ConstructACMPRequest(pkt, a, b, ver, payload);
+            AccyUtils.ConstructACMPRequest(pkt, msgType, msgSubType, ver, payload);
 
-            // Read the request back big-endian and rebuild its own 7-byte header (start, a, b,
-            // ver, length) and payload with the write helpers: the bytes its CRC is taken over.
+            // Read the request back big-endian and rebuild its own 7-byte header (start, type,
+            // sub-type, ver, length) and payload with the write helpers: the bytes its CRC is taken over.
             int pos = 0, len = pkt.Length;
             ushort start = 0, n = 0, crc = 0;
             byte ra = 0, rb = 0, rver = 0, data = 0;
@@ -50,7 +50,7 @@ namespace APS.Tests
             Assert.Equal(0, AccyUtils.buffer_read_u16(pkt, ref pos, ref len, ref crc));
 
             Assert.Equal(0xF800, start);
-            Assert.Equal(new byte[] { a, b, ver }, new byte[] { ra, rb, rver });
+            Assert.Equal(new byte[] { msgType, msgSubType, ver }, new byte[] { ra, rb, rver });
             Assert.Equal(payload.Length, n);
             Assert.Equal(0, len);
             Assert.Equal(crc, AccyUtils.CalculateCRC(rebuilt, rebuilt.Length, 0xFFFF));
@@ -159,7 +159,7 @@ namespace APS.Tests
                 byte[] sent = new byte[64];
                 int n = read(master, sent, sent.Length);
                 Assert.Equal(2 * 11, n);
-                // Each request: F8 00 | a | b | ver | length (2) | C3 LED | CRC.
+                // Each request: F8 00 | type | sub-type | ver | length (2) | C3 LED | CRC.
                 Assert.Equal(new byte[] { 0xC3, 3 }, new byte[] { sent[7], sent[8] });
                 Assert.Equal(new byte[] { 0xC3, 7 }, new byte[] { sent[18], sent[19] });
             }
